@@ -51,6 +51,7 @@ public partial class MainWindow : Window
         ApplyConfigToUi();
         RefreshStationsList();
         RestoreWindowPlacement();
+        AplicarModoUi();
         ShowTab(BtnTabDashboard);
 
         CrearIconoBandeja();

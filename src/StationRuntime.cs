@@ -34,7 +34,6 @@ public sealed partial class StationRuntime
     public ReceptorPlaylist? Playlist { get; private set; }
 
     public void Start(MMDevice device, bool input) => throw new NotImplementedException("issue 5");
-    public void StartReceiver() => throw new NotImplementedException("issue 8");
 
     public void Stop()
     {
@@ -44,5 +43,4 @@ public sealed partial class StationRuntime
     }
 
     private void DetenerEmisor() => throw new NotImplementedException("issue 5");
-    private void DetenerReceptor() => throw new NotImplementedException("issue 8");
 }
