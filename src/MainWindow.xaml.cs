@@ -169,7 +169,7 @@ public partial class MainWindow : Window
     {
         try
         {
-            if (!string.Equals(_config.UiMode, "avanzado", StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(_config.UiMode, "classic", StringComparison.OrdinalIgnoreCase))
                 return; // modo básico: ventana compacta simple
 
             if (_config.WindowWidth >= 200 && _config.WindowHeight >= 150)
