@@ -104,9 +104,7 @@ public partial class MainWindow : Window
         using var doc = JsonDocument.Parse(body);
         if (st.Provider is ShoutcastV2Protocol)
             return doc.RootElement.GetProperty("currentlisteners").GetInt32();
-        // Punto de montaje como lo arma IcecastProtocol (vacío = "/stream").
-        string m = (st.Mount ?? "").Trim().TrimStart('/');
-        string mount = "/" + (m.Length > 0 ? m : "stream");
+        string mount = StreamProtocol.NormalizeMount(st.Mount);
         var src = doc.RootElement.GetProperty("icestats").GetProperty("source");
         var fuentes = src.ValueKind == JsonValueKind.Array ? src.EnumerateArray().ToList() : new List<JsonElement> { src };
         return fuentes.First(f => new Uri(f.GetProperty("listenurl").GetString()!).AbsolutePath == mount)

@@ -83,7 +83,7 @@ public abstract class StreamProtocol
     protected static int Port(Station s) => s.EffectivePort();
 
     /// <summary>Example: "live" gives "/live", "//radio" gives "/radio", a blank mount "/stream".</summary>
-    protected static string NormalizeMount(string? mount)
+    internal static string NormalizeMount(string? mount)
     {
         string m = (mount ?? "").Trim().TrimStart('/');
         return "/" + (m.Length > 0 ? m : "stream");
