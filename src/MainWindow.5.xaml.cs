@@ -43,7 +43,7 @@ public partial class MainWindow : Window
     {
         InitializeComponent();
         _config = ConfigManager.Load();
-        _recorder = new StationRecorder(LogToConsole);
+        _recorder = new StationRecorder(LogToConsole, OnRecordingStopped);
 
         _vuTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(60) };
         _vuTimer.Tick += VuTimer_Tick;
