@@ -137,6 +137,9 @@ namespace EvvaDor
                     ev.Set();
                 }
                 catch { }
+                // WPF loads the StartupUri after OnStartup returns even once Shutdown is asked for;
+                // cancelling that first navigation keeps this copy from creating the window.
+                Navigating += (_, nav) => nav.Cancel = true;
                 System.Windows.Application.Current.Shutdown(0);
                 return;
             }

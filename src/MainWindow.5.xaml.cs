@@ -75,12 +75,79 @@ public partial class MainWindow : Window
         };
     }
 
-    private void CrearIconoBandeja() => throw new NotImplementedException("issue 3");
-    private void MostrarInstalacionSiHaceFalta() => throw new NotImplementedException("issue 3");
-    private void ApplyBaseTheme(string name) => throw new NotImplementedException("issue 3");
-    private void ApplyAccentColor(string name) => throw new NotImplementedException("issue 3");
-    private void CboBaseTheme_SelectionChanged(object sender, SelectionChangedEventArgs e) => throw new NotImplementedException("issue 3");
-    private void CboTheme_SelectionChanged(object sender, SelectionChangedEventArgs e) => throw new NotImplementedException("issue 3");
-    private void SystemEvents_UserPreferenceChanged(object sender, UserPreferenceChangedEventArgs e) => throw new NotImplementedException("issue 3");
-    private void BtnUpdateNow_Click(object sender, RoutedEventArgs e) => throw new NotImplementedException("issue 3");
+    /// <summary>El ícono de la bandeja: doble clic muestra la ventana; su menú la muestra, prende o apaga la estación activa y sale.</summary>
+    private void CrearIconoBandeja()
+    {
+        var menu = new System.Windows.Forms.ContextMenuStrip();
+        menu.Items.Add("Mostrar", null, (_, _) => RestoreWindow());
+        menu.Items.Add("Iniciar estación activa", null, (_, _) => StartStreaming());
+        menu.Items.Add("Detener estación activa", null, (_, _) => StopStreaming());
+        menu.Items.Add(new System.Windows.Forms.ToolStripSeparator());
+        menu.Items.Add("Salir", null, (_, _) => ExitApplication());
+
+        _notifyIcon = new System.Windows.Forms.NotifyIcon
+        {
+            // El ícono del propio .exe; sin arte propio, Windows da el genérico de programa.
+            Icon = System.Drawing.Icon.ExtractAssociatedIcon(Environment.ProcessPath!) ?? System.Drawing.SystemIcons.Application,
+            Text = "EvvaDor",
+            ContextMenuStrip = menu,
+            Visible = true
+        };
+        _notifyIcon.DoubleClick += (_, _) => RestoreWindow();
+    }
+
+    /// <summary>
+    /// Offers the install overlay only to a loose copy: not to one Velopack installed (it updates
+    /// in place), not to a --appdata test instance, and not when already in the install folder.
+    /// </summary>
+    private void MostrarInstalacionSiHaceFalta()
+    {
+        bool falta = !App.IsTestInstance && _updates?.Activo != true && !SystemManager.RunsFromInstallDir();
+        InstallOverlay.Visibility = falta ? Visibility.Visible : Visibility.Collapsed;
+    }
+
+    private void ApplyBaseTheme(string name) => ThemeService.Apply(name);
+
+    /// <summary>
+    /// The accent goes straight into the application resources, which win over the merged theme
+    /// dictionaries, so a theme swap never replaces it. Unknown names fall back to "Rojo".
+    /// </summary>
+    private void ApplyAccentColor(string name)
+    {
+        var color = AccentColors.TryGetValue(name ?? "", out var c) ? c : AccentColors["Rojo"];
+        Application.Current.Resources["SelectionBrush"] = new SolidColorBrush(color);
+    }
+
+    private void CboBaseTheme_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        if (_isApplyingConfig || !IsInitialized) return;
+        SaveUiToConfig();
+        ApplyBaseTheme(_config.BaseTheme);
+    }
+
+    private void CboTheme_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        if (_isApplyingConfig || !IsInitialized) return;
+        SaveUiToConfig();
+        ApplyAccentColor(_config.SelectedAccent);
+    }
+
+    // Cambió el modo o los colores de Windows: el tema "Sistema" lo recarga ThemeService;
+    // acá solo se repone el acento elegido. Llega de otro hilo, por eso va por el Dispatcher.
+    private void SystemEvents_UserPreferenceChanged(object sender, UserPreferenceChangedEventArgs e)
+    {
+        if (e.Category == UserPreferenceCategory.General || e.Category == UserPreferenceCategory.Color)
+            Dispatcher.BeginInvoke(() => ApplyAccentColor(_config.SelectedAccent));
+    }
+
+    private void BtnUpdateNow_Click(object sender, RoutedEventArgs e)
+    {
+        // Velopack cierra el proceso en el acto: antes se guarda y se detiene todo, como al cerrar.
+        SaveWindowPlacement();
+        StopVuMeter();
+        try { _recorder?.Stop(); } catch { }
+        StopAllStations();
+        _notifyIcon?.Dispose();
+        _updates?.ApplyNowAndRestart();
+    }
 }
