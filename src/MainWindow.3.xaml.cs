@@ -1,5 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
+using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
 
@@ -12,8 +14,8 @@ namespace EvvaDor
         // ============================================================
         internal Grid MainContentGrid = new();
         /// <summary>
-        /// The only column definition added to MainContentGrid, so any other column the layout
-        /// relies on has to be added separately.
+        /// Column 0 of MainContentGrid, the stations sidebar; the content takes column 1 and the
+        /// overlays span both.
         /// </summary>
         internal ColumnDefinition SidebarColumn = new();
         /// <summary>
@@ -279,105 +281,145 @@ namespace EvvaDor
         public void InitializeComponent()
         {
             // Window
+            Title = "EvvaDor";
+            Width = 1000;
+            Height = 680;
+            MinWidth = 720;
+            MinHeight = 480;
+            WindowStartupLocation = WindowStartupLocation.CenterScreen;
+            // Los colores son recursos dinámicos de Themes/Colors.*.xaml: siguen al cambio de tema.
+            SetResourceReference(BackgroundProperty, "WindowBackground");
+            SetResourceReference(ForegroundProperty, "PrimaryText");
             StateChanged += Window_StateChanged;
             Closing += Window_Closing;
 
+            // Estilos implícitos: el texto de estos controles sigue al tema (el estilo de Windows lo
+            // fija en negro); los botones llevan algo de relleno.
+            Resources.Add(typeof(Button), Styled(typeof(Button), (PaddingProperty, new Thickness(10, 3, 10, 3))));
+            Resources.Add(typeof(CheckBox), Styled(typeof(CheckBox), (ForegroundProperty, new DynamicResourceExtension("PrimaryText"))));
+            Resources.Add(typeof(RadioButton), Styled(typeof(RadioButton), (ForegroundProperty, new DynamicResourceExtension("PrimaryText"))));
+            Resources.Add(typeof(Label), Styled(typeof(Label), (ForegroundProperty, new DynamicResourceExtension("PrimaryText")),
+                (PaddingProperty, new Thickness(0, 10, 0, 3))));
+            Resources.Add(typeof(ListBox), Styled(typeof(ListBox), (ForegroundProperty, new DynamicResourceExtension("PrimaryText")),
+                (BackgroundProperty, new DynamicResourceExtension("PanelBackground"))));
+
+            // Fila 0: el menú; fila 1: la barra lateral (columna 0) y el contenido (columna 1).
+            SidebarColumn.Width = new GridLength(230);
             MainContentGrid.ColumnDefinitions.Add(SidebarColumn);
+            MainContentGrid.ColumnDefinitions.Add(new ColumnDefinition());
+            MainContentGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            MainContentGrid.RowDefinitions.Add(new RowDefinition());
             Content = MainContentGrid;
 
             // Main menu
             var mainMenu = new Menu();
+            var menuFile = new MenuItem { Header = "_Archivo" };
+            var menuStations = new MenuItem { Header = "_Estaciones" };
+            var menuBroadcast = new MenuItem { Header = "_Transmisión" };
+            var menuView = new MenuItem { Header = "_Ver" };
+            var menuHelp = new MenuItem { Header = "Ay_uda" };
+            mainMenu.Items.Add(menuFile);
+            mainMenu.Items.Add(menuStations);
+            mainMenu.Items.Add(menuBroadcast);
+            mainMenu.Items.Add(menuView);
+            mainMenu.Items.Add(menuHelp);
 
-            var menuSaveConfig = new MenuItem();
+            var menuSaveConfig = new MenuItem { Header = "_Guardar ajustes" };
             menuSaveConfig.Click += BtnSaveConfig_Click;
-            mainMenu.Items.Add(menuSaveConfig);
+            menuFile.Items.Add(menuSaveConfig);
 
-            var menuImportConfig = new MenuItem();
+            var menuImportConfig = new MenuItem { Header = "_Importar configuración…" };
             menuImportConfig.Click += BtnImportConfig_Click;
-            mainMenu.Items.Add(menuImportConfig);
+            menuFile.Items.Add(menuImportConfig);
 
-            var menuExportConfig = new MenuItem();
+            var menuExportConfig = new MenuItem { Header = "_Exportar configuración…" };
             menuExportConfig.Click += BtnExportConfig_Click;
-            mainMenu.Items.Add(menuExportConfig);
+            menuFile.Items.Add(menuExportConfig);
 
-            var menuExit = new MenuItem();
+            menuFile.Items.Add(new Separator());
+            var menuExit = new MenuItem { Header = "_Salir" };
             menuExit.Click += Menu_Exit_Click;
-            mainMenu.Items.Add(menuExit);
+            menuFile.Items.Add(menuExit);
 
-            var menuAddStation = new MenuItem();
+            var menuAddStation = new MenuItem { Header = "_Agregar estación…" };
             menuAddStation.Click += BtnAddStation_Click;
-            mainMenu.Items.Add(menuAddStation);
+            menuStations.Items.Add(menuAddStation);
 
-            var menuRenameStation = new MenuItem();
+            var menuRenameStation = new MenuItem { Header = "_Renombrar…" };
             menuRenameStation.Click += BtnRenameStation_Click;
-            mainMenu.Items.Add(menuRenameStation);
+            menuStations.Items.Add(menuRenameStation);
 
-            var menuDuplicateStation = new MenuItem();
+            var menuDuplicateStation = new MenuItem { Header = "_Duplicar" };
             menuDuplicateStation.Click += BtnDuplicateStation_Click;
-            mainMenu.Items.Add(menuDuplicateStation);
+            menuStations.Items.Add(menuDuplicateStation);
 
-            var menuDeleteStation = new MenuItem();
+            var menuDeleteStation = new MenuItem { Header = "_Eliminar" };
             menuDeleteStation.Click += BtnDeleteStation_Click;
-            mainMenu.Items.Add(menuDeleteStation);
+            menuStations.Items.Add(menuDeleteStation);
 
-            var menuStartActive = new MenuItem();
+            var menuStartActive = new MenuItem { Header = "_Iniciar la estación activa" };
             menuStartActive.Click += Menu_StartActive_Click;
-            mainMenu.Items.Add(menuStartActive);
+            menuBroadcast.Items.Add(menuStartActive);
 
-            var menuStopActive = new MenuItem();
+            var menuStopActive = new MenuItem { Header = "_Detener la estación activa" };
             menuStopActive.Click += Menu_StopActive_Click;
-            mainMenu.Items.Add(menuStopActive);
+            menuBroadcast.Items.Add(menuStopActive);
 
-            var menuStopAll = new MenuItem();
+            var menuStopAll = new MenuItem { Header = "Detener _todas" };
             menuStopAll.Click += Menu_StopAll_Click;
-            mainMenu.Items.Add(menuStopAll);
+            menuBroadcast.Items.Add(menuStopAll);
 
-            var menuTabAudio = new MenuItem();
+            var menuTabAudio = new MenuItem { Header = "_Audio" };
             menuTabAudio.Click += Menu_TabAudio_Click;
-            mainMenu.Items.Add(menuTabAudio);
+            menuView.Items.Add(menuTabAudio);
 
-            var menuTabServer = new MenuItem();
+            var menuTabServer = new MenuItem { Header = "_Servidor" };
             menuTabServer.Click += Menu_TabServer_Click;
-            mainMenu.Items.Add(menuTabServer);
+            menuView.Items.Add(menuTabServer);
 
+            MenuItemMetadata.Header = "_Metadatos";
             MenuItemMetadata.Click += Menu_TabMetadata_Click;
-            mainMenu.Items.Add(MenuItemMetadata);
+            menuView.Items.Add(MenuItemMetadata);
 
+            MenuItemRespaldo.Header = "_Respaldo";
             MenuItemRespaldo.Click += Menu_TabRespaldo_Click;
-            mainMenu.Items.Add(MenuItemRespaldo);
+            menuView.Items.Add(MenuItemRespaldo);
 
-            var menuTabRecord = new MenuItem();
+            var menuTabRecord = new MenuItem { Header = "_Grabación" };
             menuTabRecord.Click += Menu_TabRecord_Click;
-            mainMenu.Items.Add(menuTabRecord);
+            menuView.Items.Add(menuTabRecord);
 
-            var menuTabSystem = new MenuItem();
+            var menuTabSystem = new MenuItem { Header = "Siste_ma" };
             menuTabSystem.Click += Menu_TabSystem_Click;
-            mainMenu.Items.Add(menuTabSystem);
+            menuView.Items.Add(menuTabSystem);
 
-            var menuFrontMode = new MenuItem();
-            menuFrontMode.Click += Menu_FrontMode_Click;
-            mainMenu.Items.Add(menuFrontMode);
-
-            var menuTabConsole = new MenuItem();
+            var menuTabConsole = new MenuItem { Header = "_Consola" };
             menuTabConsole.Click += Menu_TabConsole_Click;
-            mainMenu.Items.Add(menuTabConsole);
+            menuView.Items.Add(menuTabConsole);
 
-            var menuDownloads = new MenuItem();
+            menuView.Items.Add(new Separator());
+            var menuFrontMode = new MenuItem { Header = "Modo sim_ple" };
+            menuFrontMode.Click += Menu_FrontMode_Click;
+            menuView.Items.Add(menuFrontMode);
+
+            var menuDownloads = new MenuItem { Header = "_Descargas" };
             menuDownloads.Click += Menu_Downloads_Click;
-            mainMenu.Items.Add(menuDownloads);
+            menuHelp.Items.Add(menuDownloads);
 
-            var menuDonate = new MenuItem();
+            var menuDonate = new MenuItem { Header = "D_onar" };
             menuDonate.Click += BtnDonate_Click;
-            mainMenu.Items.Add(menuDonate);
+            menuHelp.Items.Add(menuDonate);
 
-            var menuElvevan = new MenuItem();
+            var menuElvevan = new MenuItem { Header = "_Sitio del desarrollador" };
             menuElvevan.Click += Menu_Elvevan_Click;
-            mainMenu.Items.Add(menuElvevan);
+            menuHelp.Items.Add(menuElvevan);
 
-            var menuAbout = new MenuItem();
+            menuHelp.Items.Add(new Separator());
+            var menuAbout = new MenuItem { Header = "_Acerca de EvvaDor" };
             menuAbout.Click += Menu_About_Click;
-            mainMenu.Items.Add(menuAbout);
+            menuHelp.Items.Add(menuAbout);
 
+            Grid.SetColumnSpan(mainMenu, 2);
             MainContentGrid.Children.Add(mainMenu);
 
             // Stations sidebar
@@ -505,6 +547,441 @@ namespace EvvaDor
             BtnFrontPlayer.Click += BtnFrontPlayer_Click;
             BtnFrontCopy.Click += BtnFrontCopy_Click;
             BtnFrontAdvanced.Click += BtnFrontAdvanced_Click;
+
+            // ── Listas: el código compara su Tag (o su Content) con la configuración ──
+            foreach (int kbps in new[] { 32, 48, 64, 96, 128, 160, 192, 256, 320 })
+                CboBitrate.Items.Add(new ComboBoxItem { Content = kbps + " kbps", Tag = kbps });
+            Items(CboFrequency, ("44.1 kHz", 44100), ("48 kHz", 48000));
+            Items(CboAudioProcessing, ("Directo", "off"), ("Nivelado", "normalize"), ("Radio", "compress"));
+            Items(CboBaseTheme, ("Sistema", null), ("Claro", null), ("Oscuro", null));
+            foreach (string accent in AccentColors.Keys)
+                CboTheme.Items.Add(new ComboBoxItem { Content = accent });
+            Items(CboSrtMode, ("Caller (se conecta al otro equipo)", "caller"), ("Listener (espera la conexión)", "listener"));
+            Items(CboSrtKeyLen, ("Sin cifrado", "0"), ("AES-128", "16"), ("AES-192", "24"), ("AES-256", "32"));
+            Items(CboRecordFormat, ("MP3", "mp3"), ("AAC (m4a)", "aac"));
+            foreach (int kbps in new[] { 128, 192, 256, 320 })
+                CboRecordBitrate.Items.Add(new ComboBoxItem { Content = kbps + " kbps", Tag = kbps });
+
+            // ── Barra lateral: las estaciones ──
+            Hint(LblStationCount, "");
+            StationsList.BorderThickness = new Thickness(0);
+            StationsList.HorizontalContentAlignment = HorizontalAlignment.Stretch;
+            ScrollViewer.SetHorizontalScrollBarVisibility(StationsList, ScrollBarVisibility.Disabled);
+            StationsList.ItemTemplate = StationRowTemplate();
+            var sidebarTop = Fill(new StackPanel { Margin = new Thickness(10) },
+                new TextBlock { Text = "Estaciones", FontSize = 15, FontWeight = FontWeights.Bold },
+                LblStationCount,
+                Row(Text(BtnAddStation, "+ Nueva"), Text(BtnRenameStation, "Renombrar"),
+                    Text(BtnDuplicateStation, "Duplicar"), Text(BtnDeleteStation, "Eliminar")));
+            DockPanel.SetDock(sidebarTop, Dock.Top);
+            var sidebar = Box(new Border(), Fill(new DockPanel(), sidebarTop, StationsList), new Thickness(0, 0, 1, 0));
+            Grid.SetRow(sidebar, 1);
+            MainContentGrid.Children.Add(sidebar);
+
+            // ── Cabecera: estado al aire, función de la estación, actualización, donación ──
+            LiveDot.Width = LiveDot.Height = 10;
+            LiveDot.Fill = Brushes.Gray;
+            LiveDot.Margin = new Thickness(0, 0, 6, 0);
+            LiveDot.VerticalAlignment = VerticalAlignment.Center;
+            LiveText.Text = "FUERA DEL AIRE";
+            LiveText.FontWeight = FontWeights.Bold;
+            LiveBadge.CornerRadius = new CornerRadius(10);
+            LiveBadge.Padding = new Thickness(10, 2, 10, 2);
+            Box(LiveBadge, Fill(new StackPanel { Orientation = Orientation.Horizontal }, LiveDot, LiveText), new Thickness(1));
+            BtnUpdateNow.Visibility = Visibility.Collapsed;
+            BtnDonate.Content = new TextBlock { Text = "♥ Donar", RenderTransform = HeartScale, RenderTransformOrigin = new Point(0.5, 0.5) };
+            var headerRight = Row(Text(BtnUpdateNow, "Actualizar ahora"), Text(btnGetStreaming, "Obtener streaming"), BtnDonate);
+            DockPanel.SetDock(headerRight, Dock.Right);
+            var header = Box(new Border { Padding = new Thickness(10, 2, 10, 6) },
+                Fill(new DockPanel(), headerRight, Row(LiveBadge, Text(BtnModeTx, "Emisor"), Text(BtnModeRx, "Receptor"))),
+                new Thickness(0, 0, 0, 1));
+            DockPanel.SetDock(header, Dock.Top);
+
+            // ── Pestañas: ShowTab pone Tag "Active" en la elegida y el estilo la resalta ──
+            var tabStyle = Styled(typeof(Button), (PaddingProperty, new Thickness(12, 5, 12, 5)), (MarginProperty, new Thickness(0, 0, 4, 0)));
+            var activeTab = new Trigger { Property = TagProperty, Value = "Active" };
+            activeTab.Setters.Add(new Setter(BackgroundProperty, new DynamicResourceExtension("SelectionBrush")));
+            activeTab.Setters.Add(new Setter(ForegroundProperty, Brushes.White));
+            activeTab.Setters.Add(new Setter(FontWeightProperty, FontWeights.Bold));
+            tabStyle.Triggers.Add(activeTab);
+            var tabs = new WrapPanel { Margin = new Thickness(16, 10, 16, 0) };
+            DockPanel.SetDock(tabs, Dock.Top);
+            foreach (var (tab, text) in new[] { (BtnTabDashboard, "Panel"), (BtnTabAudio, "Audio"), (BtnTabServer, "Servidor"),
+                (BtnTabRespaldo, "Respaldo"), (BtnTabMetadata, "Metadatos"), (BtnTabSystem, "Sistema"),
+                (BtnTabRecord, "Grabación"), (BtnTabConsole, "Consola") })
+            {
+                tab.Content = text;
+                tab.Style = tabStyle;
+                tabs.Children.Add(tab);
+            }
+
+            // ── Panel: transmisión, estadísticas, conexión, vúmetro y canción ──
+            BtnBroadcast.Content = "▶ Iniciar transmisión";
+            BtnBroadcast.FontSize = 16;
+            BtnBroadcast.Padding = new Thickness(24, 8, 24, 8);
+            BtnBroadcast.HorizontalAlignment = HorizontalAlignment.Left;
+            LblDuration.Text = "00:00:00";
+            LblLiveBitrate.Text = LblLiveSpeed.Text = "—";
+            LedSrt.Width = LedSrt.Height = 12;
+            LedSrt.Fill = Brushes.Gray;
+            TxtLedSrt.Text = "Sin conexión";
+            MarqueeCanvas.Height = 26;
+            MarqueeCanvas.ClipToBounds = true;
+            LblCurrentSong.FontSize = 16;
+            MarqueeCanvas.Children.Add(LblCurrentSong);
+            PanelDashboard.Children.Add(Fill(new StackPanel { Margin = new Thickness(16) },
+                BtnBroadcast,
+                Row(Stat("Tiempo al aire", LblDuration), Stat("Bitrate", LblLiveBitrate), Stat("Velocidad", LblLiveSpeed)),
+                Caption("Conexión"), Row(LedSrt, TxtLedSrt), Hint(LblIngesta, ""),
+                Caption("Nivel de audio"), Meter("L", PbVuMeterLeft, PeakHoldL), Meter("R", PbVuMeterRight, PeakHoldR),
+                Caption("Suena ahora"), MarqueeCanvas));
+
+            // ── Audio: PanelAudioCapture es lo del emisor; PanelAudioOutput, lo del receptor ──
+            SldGain.Minimum = -12;
+            SldGain.Maximum = 12;
+            SldGain.Width = 220;
+            Form(PanelAudio,
+                Fill(PanelAudioCapture,
+                    // "Capture" toma un dispositivo de salida (lo que suena); el otro modo, una entrada.
+                    Caption("Fuente de audio"),
+                    Row(Text(RbCaptureMode, "Lo que suena en este PC"), Text(RbLoopbackMode, "Entrada (micrófono o línea)")),
+                    Caption("Dispositivo"), Beside(CboAudioDevice, Text(BtnRefreshDevices, "Actualizar")),
+                    Caption("Códec"), CboCodec,
+                    Caption("Bitrate"), CboBitrate,
+                    Caption("Frecuencia de muestreo"), CboFrequency,
+                    Caption("Procesamiento"), CboAudioProcessing,
+                    Caption("Ganancia"), Row(SldGain, LblGainVal, Text(BtnGainReset, "0 dB"))),
+                Fill(PanelAudioOutput,
+                    Caption("Salida de audio (dónde suena lo recibido)"),
+                    Beside(CboOutputDevice, Text(BtnRefreshOutputs, "Actualizar"))));
+
+            // ── Servidor: cada subpanel se muestra según el protocolo y la función ──
+            LblServerTitle.Text = "Servidor";
+            LblServerTitle.FontSize = 16;
+            LblServerTitle.FontWeight = FontWeights.Bold;
+            LblServerTitle.Margin = new Thickness(0, 6, 0, 0);
+            LblServerHost.Content = "Servidor (dominio o IP)";
+            LblStreamKey.Content = "Clave de transmisión";
+            LblSrtPassphrase.Content = "Contraseña SRT (passphrase)";
+            LblSrtStreamId.Content = "Stream ID";
+            LblUrlPreview.Content = "Dirección resultante";
+            TxtUrlPreview.IsReadOnly = true;
+            TxtStreamKeyPlain.Visibility = Visibility.Collapsed;
+            PanelIcecastAuth.ColumnDefinitions.Add(new ColumnDefinition());
+            PanelIcecastAuth.ColumnDefinitions.Add(new ColumnDefinition());
+            var icecastPass = Fill(new StackPanel { Margin = new Thickness(6, 0, 0, 0) }, Caption("Contraseña"), TxtPassword);
+            Grid.SetColumn(icecastPass, 1);
+            Form(PanelServer,
+                LblServerTitle, Hint(LblServerSubtitle, "Adónde envía (o de dónde recibe) la señal esta estación."),
+                Caption("Protocolo"), CboProtocolType,
+                Fill(PanelHostField, LblServerHost, TxtServerHost),
+                Fill(PanelPortField, Caption("Puerto"), TxtServerPort),
+                Hint(TxtRentatecHint, "RENTATEC ya sabe el servidor y el puerto: basta con el token o el usuario de tu panel."),
+                Fill(PanelFirewall, Row(Text(BtnOpenFirewall, "Abrir el puerto en el firewall"), LblFirewallStatus)),
+                Fill(PanelMount, Caption("Punto de montaje"), TxtMount, Hint(TxtMountHint, "Por ejemplo /stream")),
+                Fill(PanelSid, Caption("SID (Shoutcast v2)"), TxtSid),
+                Fill(PanelStreamKey, LblStreamKey, TxtStreamKey, TxtStreamKeyPlain),
+                Fill(PanelRentatecKey, Caption("Clave RENTATEC (si no va en el token)"), TxtRentatecKey),
+                Fill(PanelIcecastAuth, Fill(new StackPanel(), Caption("Usuario"), TxtUsername), icecastPass),
+                Fill(PanelShoutSourcePort, Caption("Puerto de origen (vacío = el del servidor)"), TxtShoutSourcePort),
+                Fill(PanelSrtAdvanced,
+                    Caption("Modo SRT"), CboSrtMode,
+                    Caption("Latencia (ms)"), TxtSrtLatency,
+                    LblSrtPassphrase, TxtSrtPassphrase,
+                    Caption("Cifrado"), CboSrtKeyLen,
+                    LblSrtStreamId, TxtSrtStreamId,
+                    Caption("Parámetros SRT extra (clave=valor&…)"), TxtSrtCustomParams),
+                LblUrlPreview, TxtUrlPreview, Hint(TxtLocalIp, ""),
+                Row(Text(BtnTestConnection, "Probar conexión"), LblTestResult));
+
+            // ── Metadatos ──
+            TxtMetaRxHint.Padding = new Thickness(10);
+            TxtMetaRxHint.Visibility = Visibility.Collapsed;
+            Box(TxtMetaRxHint, Hint(new TextBlock(), "En modo receptor el título llega con la señal del emisor: aquí no hay nada que configurar."), new Thickness(1));
+            Form(PanelMetadata,
+                TxtMetaRxHint,
+                Fill(PanelMetadataContent,
+                    Caption("Archivo con el título actual (lo escribe tu programa de emisión)"),
+                    Beside(TxtMetadataFile, Text(BtnBrowseMetadata, "Examinar…")),
+                    Caption("Suena ahora"), LblCurrentSongTab));
+
+            // ── Respaldo (lista del receptor) ──
+            LblRxPlaylist.Text = "Lista de respaldo";
+            LblRxPlaylist.Margin = new Thickness(0, 10, 0, 3);
+            LstRxPlaylist.Height = 200;
+            Form(PanelRespaldo,
+                Text(ChkFailover, "Pasar a la lista de respaldo cuando cae la señal"),
+                Caption("Segundos sin señal antes de pasar a la fuente siguiente"), TxtFailoverSeconds,
+                Caption("Segundos en silencio que cuentan como caída (0 = no vigilar)"), TxtRxSilencio,
+                Text(ChkRxEsperar, "Al volver la señal, esperar a que termine la canción"),
+                LblRxPlaylist, LstRxPlaylist,
+                Row(Text(BtnRxAddUrl, "+ URL"), Text(BtnRxAddFiles, "+ Archivos"), Text(BtnRxAddFolder, "+ Carpeta"),
+                    Text(BtnRxUp, "▲"), Text(BtnRxDown, "▼"), Text(BtnRxRemove, "Quitar")));
+
+            // ── Sistema ──
+            Form(PanelSystem,
+                Text(ChkAutoStart, "Iniciar con Windows"),
+                Text(ChkStartMinimized, "Iniciar minimizado en la bandeja"),
+                Text(ChkMinimizeToTray, "Al minimizar o cerrar, seguir en la bandeja"),
+                Text(ChkStationAutoStream, "Iniciar esta estación al abrir el programa"),
+                Caption("Webhook de alertas (URL; vacío = sin alertas)"), TxtAlertWebhook,
+                Caption("Tema"), CboBaseTheme,
+                Caption("Color de acento"), CboTheme,
+                Caption("Instalación"), Row(Text(BtnInlineInstall, "Instalar en este equipo…")));
+
+            // ── Grabación ──
+            TxtRecordFolder.IsReadOnly = true;
+            LblRecordStatus.Text = "Sin grabar";
+            LblNoRecordings.Text = "Todavía no hay grabaciones.";
+            RecordingsList.Height = 220;
+            Form(PanelRecord,
+                Caption("Carpeta de grabación"),
+                Beside(TxtRecordFolder, Text(BtnBrowseRecordFolder, "Examinar…"), Text(BtnOpenRecFolder, "Abrir")),
+                Caption("Formato"), CboRecordFormat,
+                Caption("Bitrate"), CboRecordBitrate,
+                Caption("Detener a los … minutos (0 = sin límite)"), TxtRecordTimer,
+                Row(Text(BtnRecordToggle, "● Grabar"), LblRecordStatus), Hint(LblRecordFile, ""),
+                Caption("Grabaciones"), LblNoRecordings, RecordingsList,
+                Row(Text(btnRefreshRecordings, "Actualizar lista")));
+
+            // ── Consola ──
+            TxtConsole.IsReadOnly = true;
+            TxtConsole.TextWrapping = TextWrapping.Wrap;
+            TxtConsole.VerticalScrollBarVisibility = ScrollBarVisibility.Auto;
+            TxtConsole.FontFamily = new FontFamily("Consolas");
+            TxtConsole.Margin = new Thickness(16);
+            TxtConsole.SetResourceReference(BackgroundProperty, "InputBackground");
+            TxtConsole.SetResourceReference(ForegroundProperty, "PrimaryText");
+            PanelConsole.Children.Add(TxtConsole);
+
+            // Las pestañas ocupan la misma celda; ShowTab deja visible una sola.
+            var panels = Fill(new Grid(), PanelDashboard, PanelAudio, PanelServer, PanelRespaldo,
+                PanelMetadata, PanelSystem, PanelRecord, PanelConsole);
+            var content = Fill(new DockPanel(), header, tabs, panels);
+            Grid.SetRow(content, 1);
+            Grid.SetColumn(content, 1);
+            MainContentGrid.Children.Add(content);
+
+            // ── Pantalla simple (encima de todo salvo las otras capas) ──
+            foreach (var big in new[] { TxtFrontStation, TxtFrontTime })
+            {
+                big.FontSize = 28;
+                big.FontWeight = FontWeights.Bold;
+            }
+            FrontDot.Width = FrontDot.Height = 10;
+            FrontDot.Fill = Brushes.Gray;
+            FrontDot.Margin = new Thickness(0, 0, 6, 0);
+            FrontDot.VerticalAlignment = VerticalAlignment.Center;
+            FrontStatusChip.CornerRadius = new CornerRadius(12);
+            FrontStatusChip.Padding = new Thickness(12, 3, 12, 3);
+            Box(FrontStatusChip, Fill(new StackPanel { Orientation = Orientation.Horizontal }, FrontDot, TxtFrontStatus), new Thickness(1));
+            TxtFrontTime.Text = "00:00:00";
+            TxtFrontSong.TextWrapping = TextWrapping.Wrap;
+            TxtFrontSong.TextAlignment = TextAlignment.Center;
+            BtnFrontStart.Content = "▶ Iniciar";
+            BtnFrontStart.FontSize = 18;
+            BtnFrontStart.Padding = new Thickness(30, 8, 30, 8);
+            FrontRentatecRow.ColumnDefinitions.Add(new ColumnDefinition());
+            FrontRentatecRow.ColumnDefinitions.Add(new ColumnDefinition());
+            FrontRentatecRow.Visibility = Visibility.Collapsed;
+            BtnFrontCopy.Margin = new Thickness(6, 0, 0, 0);
+            Grid.SetColumn(BtnFrontCopy, 1);
+            Fill(FrontRentatecRow, Text(BtnFrontPlayer, "Abrir el reproductor"), Text(BtnFrontCopy, "Copiar el enlace"));
+            var front = Fill(new StackPanel { Width = 380, VerticalAlignment = VerticalAlignment.Center },
+                TxtFrontStation, Hint(TxtFrontUser, ""), FrontStatusChip, TxtFrontTime,
+                VuTrack(FrontVuL), VuTrack(FrontVuR), BtnFrontStart, TxtFrontSong, Hint(TxtFrontListeners, ""),
+                FrontRentatecRow, Text(BtnFrontAdvanced, "Modo avanzado"));
+            foreach (FrameworkElement fe in front.Children)
+            {
+                if (fe.Margin == default) fe.Margin = new Thickness(0, 6, 0, 6);
+                if (fe is TextBlock or Button || fe == FrontStatusChip) fe.HorizontalAlignment = HorizontalAlignment.Center;
+            }
+            FrontOverlay.SetResourceReference(Panel.BackgroundProperty, "WindowBackground");
+            FrontOverlay.Visibility = Visibility.Collapsed;
+            Grid.SetRowSpan(FrontOverlay, 2);
+            Grid.SetColumnSpan(FrontOverlay, 2);
+            FrontOverlay.Children.Add(front);
+            MainContentGrid.Children.Add(FrontOverlay);
+
+            // ── Descarga de FFmpeg e instalación: tarjetas sobre un velo ──
+            PbDownload.Width = 320;
+            PbDownload.Height = 14;
+            PbDownload.Margin = new Thickness(0, 10, 0, 6);
+            LblDownloadProgress.Text = "Preparando la descarga…";
+            MainContentGrid.Children.Add(Overlay(DownloaderOverlay,
+                new TextBlock { Text = "Descargando FFmpeg", FontSize = 15, FontWeight = FontWeights.Bold },
+                PbDownload, LblDownloadProgress));
+            MainContentGrid.Children.Add(Overlay(InstallOverlay,
+                new TextBlock { Text = "Instalar EvvaDor", FontSize = 15, FontWeight = FontWeights.Bold },
+                new TextBlock { Text = "El programa se está ejecutando fuera de su carpeta de instalación. ¿Instalarlo en este equipo? Se volverá a abrir desde allí.", TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 6) },
+                Row(Text(BtnInstallConfirm, "Instalar"), Text(BtnInstallSkip, "Ahora no"))));
+
+            // ── Ayudantes de la disposición ──
+
+            // Fila de una estación: punto de estado, nombre, StatusLine y el botón de encender/apagar
+            // (su DataContext es la Station de la fila).
+            DataTemplate StationRowTemplate()
+            {
+                var toggle = new FrameworkElementFactory(typeof(Button));
+                toggle.SetValue(DockPanel.DockProperty, Dock.Right);
+                toggle.SetValue(FrameworkElement.WidthProperty, 30.0);
+                toggle.SetValue(Control.PaddingProperty, new Thickness(0));
+                toggle.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
+                toggle.SetBinding(ContentControl.ContentProperty, new Binding(nameof(Station.ToggleLabel)));
+                toggle.AddHandler(PreviewMouseLeftButtonDownEvent, new MouseButtonEventHandler(BtnStationToggle_PreviewDown));
+                toggle.AddHandler(Button.ClickEvent, new RoutedEventHandler(BtnStationToggle_Click));
+
+                var dot = new FrameworkElementFactory(typeof(Ellipse));
+                dot.SetValue(FrameworkElement.WidthProperty, 10.0);
+                dot.SetValue(FrameworkElement.HeightProperty, 10.0);
+                dot.SetValue(FrameworkElement.MarginProperty, new Thickness(0, 0, 8, 0));
+                dot.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
+                dot.SetBinding(Shape.FillProperty, new Binding(nameof(Station.LiveBrush)));
+
+                var name = new FrameworkElementFactory(typeof(TextBlock));
+                name.SetValue(TextBlock.FontWeightProperty, FontWeights.Bold);
+                name.SetValue(TextBlock.TextTrimmingProperty, TextTrimming.CharacterEllipsis);
+                name.SetBinding(TextBlock.TextProperty, new Binding(nameof(Station.Name)));
+                var status = new FrameworkElementFactory(typeof(TextBlock));
+                status.SetValue(TextBlock.FontSizeProperty, 11.0);
+                status.SetValue(TextBlock.TextTrimmingProperty, TextTrimming.CharacterEllipsis);
+                status.SetBinding(TextBlock.TextProperty, new Binding(nameof(Station.StatusLine)));
+                var texts = new FrameworkElementFactory(typeof(StackPanel));
+                texts.AppendChild(name);
+                texts.AppendChild(status);
+
+                var row = new FrameworkElementFactory(typeof(DockPanel));
+                row.SetValue(FrameworkElement.MarginProperty, new Thickness(2, 4, 2, 4));
+                row.AppendChild(toggle);
+                row.AppendChild(dot);
+                row.AppendChild(texts);
+                return new DataTemplate(typeof(Station)) { VisualTree = row };
+            }
+
+            static Style Styled(Type type, params (DependencyProperty property, object value)[] setters)
+            {
+                var style = new Style(type);
+                foreach (var (property, value) in setters) style.Setters.Add(new Setter(property, value));
+                return style;
+            }
+
+            static T Fill<T>(T panel, params UIElement[] children) where T : Panel
+            {
+                foreach (var child in children) panel.Children.Add(child);
+                return panel;
+            }
+
+            static T Text<T>(T control, object content) where T : ContentControl
+            {
+                control.Content = content;
+                if (control is CheckBox or RadioButton) control.Margin = new Thickness(0, 8, 12, 0);
+                return control;
+            }
+
+            // Etiqueta de un campo, encima de su control.
+            static TextBlock Caption(string text) => new() { Text = text, Margin = new Thickness(0, 10, 0, 3) };
+
+            // Texto de ayuda o de estado, en el color secundario del tema.
+            static TextBlock Hint(TextBlock block, string text)
+            {
+                block.Text = text;
+                block.TextWrapping = TextWrapping.Wrap;
+                if (block.Margin == default) block.Margin = new Thickness(0, 4, 0, 0);
+                block.SetResourceReference(TextBlock.ForegroundProperty, "SecondaryText");
+                return block;
+            }
+
+            // Controles en fila (pasan a la línea siguiente si no caben).
+            static WrapPanel Row(params UIElement[] items)
+            {
+                foreach (var fe in items.OfType<FrameworkElement>())
+                {
+                    if (fe.Margin == default) fe.Margin = new Thickness(0, 4, 6, 0);
+                    fe.VerticalAlignment = VerticalAlignment.Center;
+                }
+                return Fill(new WrapPanel(), items);
+            }
+
+            // Un control a todo el ancho con botones a su derecha.
+            static DockPanel Beside(UIElement main, params FrameworkElement[] right)
+            {
+                var dock = new DockPanel();
+                foreach (var r in right)
+                {
+                    r.Margin = new Thickness(6, 0, 0, 0);
+                    DockPanel.SetDock(r, Dock.Right);
+                    dock.Children.Add(r);
+                }
+                dock.Children.Add(main);
+                return dock;
+            }
+
+            // Recuadro con los colores de panel del tema.
+            static Border Box(Border box, UIElement child, Thickness border)
+            {
+                box.Child = child;
+                box.BorderThickness = border;
+                box.SetResourceReference(Border.BackgroundProperty, "PanelBackground");
+                box.SetResourceReference(Border.BorderBrushProperty, "PanelBorder");
+                return box;
+            }
+
+            // Una pestaña desplazable con sus campos uno debajo de otro.
+            static ScrollViewer Form(ScrollViewer page, params UIElement[] fields)
+            {
+                page.VerticalScrollBarVisibility = ScrollBarVisibility.Auto;
+                page.Content = Fill(new StackPanel { Margin = new Thickness(16, 6, 16, 16), MaxWidth = 600 }, fields);
+                return page;
+            }
+
+            static void Items(ComboBox box, params (string text, object? tag)[] items)
+            {
+                foreach (var (text, tag) in items) box.Items.Add(new ComboBoxItem { Content = text, Tag = tag });
+            }
+
+            static StackPanel Stat(string caption, TextBlock value)
+            {
+                value.FontSize = 20;
+                return Fill(new StackPanel { MinWidth = 140 }, Caption(caption), value);
+            }
+
+            // Un canal del vúmetro: la barra y, encima, la marca del pico (a la izquierda; el
+            // código la corre).
+            static DockPanel Meter(string channel, ProgressBar bar, Border peak)
+            {
+                bar.Height = 14;
+                peak.Width = 2;
+                peak.HorizontalAlignment = HorizontalAlignment.Left;
+                peak.SetResourceReference(Border.BackgroundProperty, "PrimaryText");
+                return Fill(new DockPanel { Margin = new Thickness(0, 2, 0, 2) },
+                    new TextBlock { Text = channel, Width = 16 }, Fill(new Grid(), bar, peak));
+            }
+
+            // Pista del vúmetro simple: la barra, alineada a la izquierda, toma Width = fracción ×
+            // el ancho de esta pista.
+            static Border VuTrack(Border bar)
+            {
+                bar.HorizontalAlignment = HorizontalAlignment.Left;
+                bar.Width = 0;
+                bar.SetResourceReference(Border.BackgroundProperty, "SelectionBrush");
+                var track = new Border { Height = 8, Margin = new Thickness(0, 3, 0, 3), Child = bar };
+                track.SetResourceReference(Border.BackgroundProperty, "PanelBorder");
+                return track;
+            }
+
+            static Grid Overlay(Grid overlay, params UIElement[] card)
+            {
+                overlay.Background = new SolidColorBrush(Color.FromArgb(160, 0, 0, 0));
+                overlay.Visibility = Visibility.Collapsed;
+                Grid.SetRowSpan(overlay, 2);
+                Grid.SetColumnSpan(overlay, 2);
+                overlay.Children.Add(Box(new Border
+                {
+                    Padding = new Thickness(20), CornerRadius = new CornerRadius(8), MaxWidth = 420,
+                    HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center
+                }, Fill(new StackPanel(), card), new Thickness(1)));
+                return overlay;
+            }
         }
     }
 }
