@@ -776,6 +776,7 @@ public partial class MainWindow : Window
     {
         // Sólo registramos en consola
         if (!running) LogToConsole("FFmpeg: la codificación se detuvo (reintentando si aplica).");
+        if (_config.Stations.Exists(x => x.Id == id && x.IsDecoder)) Dispatcher.BeginInvoke(new RefrescoEstacion { ventana = this, id = id }.Ejecutar);
     }
 
     private void OnStationSong(string id, string title)
@@ -789,6 +790,8 @@ public partial class MainWindow : Window
             Station? st = null;
             foreach (var x in _config.Stations) if (x.Id == id) { st = x; break; }
             if (st is null) return;
+            // Un receptor cambió lo que suena (o una fuente cayó): fila y pantallas al día.
+            if (st.IsDecoder) new RefrescoEstacion { ventana = this, id = id }.Ejecutar();
             // No mostrar ruido por los textos de estado internos del motor: cada
             // evento crítico se reporta por su propio callback (caída/recup./silencio).
             string tl = (title ?? "").Trim(),

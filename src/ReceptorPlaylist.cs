@@ -64,6 +64,8 @@ namespace EvvaDor
 
         public bool IsRunning { get; private set; }
         public int Actual => _actual;
+        /// <summary>El PCM de lo que suena (float 48 kHz estéreo), tal como sale del ffmpeg.</summary>
+        public event Action<byte[], int>? Pcm;
 
         public ReceptorPlaylist(Station st, Action<string> log, Action<string, string, string> onStats,
                                 Action<bool> onState, Action<bool> onEnlace, Action<float, float> onPeaks,
@@ -652,6 +654,7 @@ namespace EvvaDor
                     }
                     if (pico > UmbralAudible || picoD > UmbralAudible) v.UltimoAudible = ahora;
                     _onPeaks(pico, picoD);
+                    Pcm?.Invoke(buf, n);
 
                     try { Encolar(buf, n); } catch { }
                 }

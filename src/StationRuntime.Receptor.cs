@@ -1,7 +1,35 @@
+using NAudio.Wave;
+
 namespace EvvaDor;
 
 public sealed partial class StationRuntime
 {
-    public void StartReceiver() => throw new NotImplementedException("issue 8");
-    private void DetenerReceptor() => throw new NotImplementedException("issue 8");
+    /// <summary>
+    /// The playlist's peaks arrive linear (0..1) and go on in dBFS, the emitter's unit, floored at -90.
+    /// </summary>
+    public void StartReceiver()
+    {
+        var id = _st.Id;
+        var lista = new ReceptorPlaylist(_st, _log,
+            onStats: (time, kbps, speed) => _onStats(id, time, kbps, speed),
+            onState: running => _onState(id, running),
+            onEnlace: ok => _onConnection(id, ok),
+            onPeaks: (l, r) => _onPeaks(id, Dbfs(l), Dbfs(r)),
+            onSonando: titulo => { _st.RxSonando = titulo; _onSong(id, titulo); });
+        // La grabación toma el PCM de la playlist: float 48 kHz estéreo.
+        AudioFormat = WaveFormat.CreateIeeeFloatWaveFormat(48_000, 2);
+        lista.Pcm += (buf, n) => Audio?.Invoke(buf, n);
+        Playlist = lista;
+        _st.IsLive = true;
+        lista.Start();
+    }
+
+    private static float Dbfs(float pico) => Math.Max(-90f, 20f * MathF.Log10(pico));
+
+    private void DetenerReceptor()
+    {
+        Playlist?.Stop();
+        Playlist = null;
+        _st.RxSonando = "";
+    }
 }
