@@ -43,9 +43,6 @@ public partial class MainWindow : Window
             LiveBadge.SetResourceReference(Border.BackgroundProperty, "PanelBackground");
             LiveText.ClearValue(TextBlock.ForegroundProperty);
         }
-        BtnBroadcast.Content = st.IsDecoder
-            ? live ? "■ Detener recepción" : "▶ Iniciar recepción"
-            : live ? "■ Detener transmisión" : "▶ Iniciar transmisión";
 
         // Lo que el motor tomó al arrancar no se cambia en el aire.
         foreach (var c in new Control[] { RbCaptureMode, RbLoopbackMode, CboAudioDevice, BtnRefreshDevices,
@@ -73,6 +70,11 @@ public partial class MainWindow : Window
     private void UpdateProtocolIndicator()
     {
         var st = _active;
+        // El botón sigue también a la función (emisor/receptor), que puede cambiar fuera del aire.
+        bool corre = IsStationRunning(st);
+        BtnBroadcast.Content = st.IsDecoder
+            ? corre ? "■ Detener recepción" : "▶ Iniciar recepción"
+            : corre ? "■ Detener transmisión" : "▶ Iniciar transmisión";
         // LiveBrush y StatusLine ya ordenan los estados: reconectando, sin audio, recibiendo, en vivo.
         LedSrt.Fill = st.LiveBrush;
         TxtLedSrt.Text = st.StatusLine;
