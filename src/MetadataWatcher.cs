@@ -128,8 +128,9 @@ namespace EvvaDor
                     _onSongChanged?.Invoke(lastLine);
                     _onLogMessage?.Invoke("Metadata: Canción detectada: " + lastLine);
                     // Fire-and-forget so a slow request never holds the file lock;
-                    // SendWebhookAsync catches its own errors.
-                    _ = SendWebhookAsync(lastLine);
+                    // SendWebhookAsync catches its own errors. Without a stream key there is no
+                    // RENTATEC account to publish to.
+                    if (!string.IsNullOrEmpty(_streamKey)) _ = SendWebhookAsync(lastLine);
                 }
                 catch (Exception ex)
                 {

@@ -4,9 +4,7 @@ namespace EvvaDor;
 
 public sealed partial class StationRuntime
 {
-    /// <summary>
-    /// The playlist's peaks arrive linear (0..1) and go on in dBFS, the emitter's unit, floored at -90.
-    /// </summary>
+    /// <summary>The playlist's peaks arrive linear (0..1) and go on in dBFS, the emitter's unit.</summary>
     public void StartReceiver()
     {
         var id = _st.Id;
@@ -14,7 +12,7 @@ public sealed partial class StationRuntime
             onStats: (time, kbps, speed) => _onStats(id, time, kbps, speed),
             onState: running => _onState(id, running),
             onEnlace: ok => _onConnection(id, ok),
-            onPeaks: (l, r) => _onPeaks(id, Dbfs(l), Dbfs(r)),
+            onPeaks: (l, r) => _onPeaks(id, ADbfs(l), ADbfs(r)),
             onSonando: titulo => { _st.RxSonando = titulo; _onSong(id, titulo); });
         // La grabación toma el PCM de la playlist: float 48 kHz estéreo.
         AudioFormat = WaveFormat.CreateIeeeFloatWaveFormat(48_000, 2);
@@ -23,8 +21,6 @@ public sealed partial class StationRuntime
         _st.IsLive = true;
         lista.Start();
     }
-
-    private static float Dbfs(float pico) => Math.Max(-90f, 20f * MathF.Log10(pico));
 
     private void DetenerReceptor()
     {

@@ -120,7 +120,9 @@ public sealed partial class StationRuntime
 
             if (!string.IsNullOrWhiteSpace(_st.MetadataFile))
             {
-                _metadatos = new MetadataWatcher(_st.MetadataFile, _st.StreamKey, t => NuevoTitulo(t, ct), _log);
+                // Solo una estación RENTATEC publica por el webhook del watcher; las demás, por su servidor.
+                string clave = _st.Provider.Metadata == MetaMode.RentatecApi ? _st.StreamKey : "";
+                _metadatos = new MetadataWatcher(_st.MetadataFile, clave, t => NuevoTitulo(t, ct), _log);
                 _metadatos.Start();
             }
         }

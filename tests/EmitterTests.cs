@@ -12,12 +12,7 @@ namespace EvvaDor.Tests;
 /// <summary>El emisor de StationRuntime con FFmpeg de verdad contra servidores de la prueba en 127.0.0.1.</summary>
 public class EmitterTests
 {
-    public EmitterTests()
-    {
-        var link = Path.Combine(AppContext.BaseDirectory, "ffmpeg.exe");
-        try { if (!File.Exists(link)) File.CreateSymbolicLink(link, "/usr/bin/ffmpeg"); }
-        catch (IOException) { /* otra clase de pruebas lo creó recién */ }
-    }
+    public EmitterTests() => Ayuda.EnlazarFfmpeg();
 
     /// <summary>Captura de NAudio para la prueba: un tono en float estéreo cada 20 ms, o nada.</summary>
     private sealed class Captura : IWaveIn
@@ -67,15 +62,6 @@ public class EmitterTests
             Thread.Sleep(50);
         }
         return true;
-    }
-
-    private static int PuertoLibre()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int p = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return p;
     }
 
     private static string LeerHasta(Stream s, string fin)
@@ -163,7 +149,7 @@ public class EmitterTests
     [Fact]
     public void Caida_de_la_salida_se_avisa_y_se_reintenta()
     {
-        int puerto = PuertoLibre();
+        int puerto = Ayuda.PuertoLibre();
         var st = new Station { ProtocolType = "RTMP", ServerHost = "127.0.0.1", ServerPort = puerto, StreamKey = "live/clave" };
         var ev = new Eventos();
         var rt = ev.Motor(st);
@@ -276,7 +262,7 @@ public class EmitterTests
     [Fact]
     public void Titulo_del_archivo_llega_una_vez_y_se_publica_en_el_admin_de_Icecast()
     {
-        int puerto = PuertoLibre();
+        int puerto = Ayuda.PuertoLibre();
         using var http = new HttpListener();
         http.Prefixes.Add($"http://127.0.0.1:{puerto}/");
         http.Start();
@@ -318,6 +304,8 @@ public class EmitterTests
             File.WriteAllText(archivo, "Otro - Tema\n");
             Assert.True(Esperar(() => ev.Canciones.Count >= 2, 5000));
             Assert.Equal(new[] { "Artista - Tema", "Otro - Tema" }, ev.Canciones.ToArray());
+            // Una estación Icecast no publica por el webhook de RENTATEC.
+            Assert.DoesNotContain(ev.Log, l => l.Contains("Webhook"));
         }
         finally
         {

@@ -9,22 +9,6 @@ namespace EvvaDor.Tests;
 
 public class ReceiverTests
 {
-    private static int PuertoLibre()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var p = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return p;
-    }
-
-    private static void EnlazarFfmpeg()
-    {
-        var link = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ffmpeg.exe");
-        if (File.Exists(link)) return;
-        try { File.CreateSymbolicLink(link, "/usr/bin/ffmpeg"); } catch (IOException) { }
-    }
-
     /// <summary>Un WAV de 3 s: seno de 440 Hz a media escala (-6 dBFS), 48 kHz estéreo s16.
     /// Con -fflags nobuffer el ffmpeg 5.1 pierde cerca del primer segundo: uno de 1 s no da audio.</summary>
     private static byte[] Wav()
@@ -46,10 +30,10 @@ public class ReceiverTests
     [Fact]
     public void Receptor_sin_emisor_pasa_a_la_url_de_la_lista_y_Stop_lo_termina()
     {
-        EnlazarFfmpeg();
+        Ayuda.EnlazarFfmpeg();
         var wav = Wav();
         var http = new HttpListener();
-        var url = $"http://127.0.0.1:{PuertoLibre()}/";
+        var url = $"http://127.0.0.1:{Ayuda.PuertoLibre()}/";
         http.Prefixes.Add(url);
         http.Start();
         _ = Task.Run(async () =>
@@ -72,7 +56,7 @@ public class ReceiverTests
         var st = new Station
         {
             StationMode = "decoder", ProtocolType = "SRT", SrtMode = "caller",
-            ServerHost = "127.0.0.1", ServerPort = PuertoLibre(), FailoverSeconds = 3,
+            ServerHost = "127.0.0.1", ServerPort = Ayuda.PuertoLibre(), FailoverSeconds = 3,
             RxPlaylist = { new RxItem { Tipo = "url", Ruta = url + "tono.wav" } }
         };
         var canciones = new ConcurrentQueue<string>();

@@ -11,11 +11,7 @@ public class RecorderTests : IDisposable
     private readonly string _dir = Path.Combine(Path.GetTempPath(), "evvador-rec-" + Guid.NewGuid().ToString("N"));
     private readonly ConcurrentQueue<string> _log = new();
 
-    public RecorderTests()
-    {
-        var link = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ffmpeg.exe");
-        if (!File.Exists(link)) File.CreateSymbolicLink(link, "/usr/bin/ffmpeg");
-    }
+    public RecorderTests() => Ayuda.EnlazarFfmpeg();
 
     public void Dispose()
     {
