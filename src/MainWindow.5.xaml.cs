@@ -53,6 +53,7 @@ public partial class MainWindow : Window
         RestoreWindowPlacement();
         AplicarModoUi();
         ShowTab(BtnTabDashboard);
+        SetLiveUiState(false);
 
         CrearIconoBandeja();
         StartShowSignalListener();

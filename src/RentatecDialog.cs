@@ -30,9 +30,10 @@ namespace EvvaDor
 
         /// <summary>
         /// A null secondary leaves one button, which changes what Enter returns. A null titleColor
-        /// uses the accent for both the title and the primary button.
+        /// uses the accent for both the title and the primary button. An input box (InputDialog)
+        /// goes under the message.
         /// </summary>
-        private RentatecDialog(Window owner, string title, string message, string primary, string? secondary, Color? titleColor = null)
+        internal RentatecDialog(Window owner, string title, string message, string primary, string? secondary, Color? titleColor = null, TextBox? input = null)
         {
             Owner = owner;
             WindowStartupLocation = WindowStartupLocation.CenterOwner;
@@ -96,6 +97,12 @@ namespace EvvaDor
             var panel = new StackPanel { Margin = new Thickness(22) };
             panel.Children.Add(txtTitle);
             panel.Children.Add(txtMessage);
+            if (input != null)
+            {
+                input.Margin = new Thickness(0, 10, 0, 0);
+                input.Background = inputBg; input.Foreground = textMain; input.CaretBrush = textMain; input.BorderBrush = border;
+                panel.Children.Add(input);
+            }
             panel.Children.Add(buttons);
 
             var card = new Border
@@ -122,13 +129,14 @@ namespace EvvaDor
                 else if (e.Key == Key.Enter)
                 {
                     // With two buttons, Enter cancels and never confirms by mistake. With one
-                    // button, Enter accepts.
-                    DialogResult = secondary == null;
+                    // button, or to accept what was typed in the input box, Enter accepts.
+                    DialogResult = secondary == null || input != null;
                 }
             };
 
-            // Focus goes to the primary button so that Space activates it straight away.
-            Loaded += (s, e) => btnOk.Focus();
+            // Focus goes to the primary button so that Space activates it straight away; with an
+            // input box, to the box with its text selected.
+            Loaded += (s, e) => { if (input == null) btnOk.Focus(); else { input.Focus(); input.SelectAll(); } };
         }
     }
 }
