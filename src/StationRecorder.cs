@@ -12,7 +12,6 @@ public sealed class StationRecorder
 {
     private readonly Action<string> _log;
     private readonly Action? _onStopped;
-    private readonly string _ffmpeg = "ffmpeg.exe";
     private readonly List<Toma> _tomas = new();
     private readonly object _lock = new();
     private Timer? _timer;
@@ -20,8 +19,6 @@ public sealed class StationRecorder
     public StationRecorder(Action<string> log, Action? onStopped = null)
     {
         _log = log; _onStopped = onStopped;
-        var local = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ffmpeg.exe");
-        if (File.Exists(local)) _ffmpeg = local;
     }
 
     public bool IsRecording { get { lock (_lock) return _tomas.Count > 0; } }
@@ -64,7 +61,7 @@ public sealed class StationRecorder
             {
                 StartInfo = new ProcessStartInfo
                 {
-                    FileName = _ffmpeg,
+                    FileName = FFmpegEncoder.Ruta,
                     Arguments = $"-hide_banner -loglevel error -f {(flotante ? "f32le" : "s16le")} -ar {fmt.SampleRate} -ac {fmt.Channels} -i pipe:0 " +
                                 $"-c:a {(aac ? "aac" : "libmp3lame")} -b:a {kbps}k -y \"{archivo}\"",
                     UseShellExecute = false, RedirectStandardInput = true, RedirectStandardError = true,
