@@ -184,6 +184,8 @@ namespace EvvaDor
                 try
                 {
                     string exe = System.Diagnostics.Process.GetCurrentProcess().MainModule?.FileName ?? "";
+                    // The new copy must not find this one's mutex, or it signals us and quits.
+                    _mutex?.Dispose();
                     if (exe.Length > 0)
                         System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(exe) { UseShellExecute = true });
                 }

@@ -27,7 +27,7 @@ namespace EvvaDor
                     ComboBoxItem targetProto = null;
                     foreach (ComboBoxItem item in CboProtocolType.Items)
                     {
-                        if (item.Tag?.ToString() == _active.ProtocolType)
+                        if (item.Tag?.ToString() == _active.Provider.Id)
                             { targetProto = item; break; }
                     }
                     // A saved protocol that is not offered for the current role falls back to the
@@ -451,6 +451,7 @@ namespace EvvaDor
                         // protocol or codec.
                         _config = imported;
                         ApplyConfigToUi();
+                        RefreshStationsList();
                         SaveUiToConfig();
                         LogToConsole($"Sistema: Configuración importada desde {dialog.FileName}");
                         RentatecDialog.Info(this, "Configuración importada", "Configuración importada y aplicada con éxito.");

@@ -604,6 +604,7 @@ namespace EvvaDor
             activeTab.Setters.Add(new Setter(ForegroundProperty, Brushes.White));
             activeTab.Setters.Add(new Setter(FontWeightProperty, FontWeights.Bold));
             tabStyle.Triggers.Add(activeTab);
+            BtnModeTx.Style = BtnModeRx.Style = tabStyle;
             var tabs = new WrapPanel { Margin = new Thickness(16, 10, 16, 0) };
             DockPanel.SetDock(tabs, Dock.Top);
             foreach (var (tab, text) in new[] { (BtnTabDashboard, "Panel"), (BtnTabAudio, "Audio"), (BtnTabServer, "Servidor"),

@@ -53,7 +53,6 @@ public partial class MainWindow : Window
         RestoreWindowPlacement();
         AplicarModoUi();
         ShowTab(BtnTabDashboard);
-        SetLiveUiState(false);
 
         CrearIconoBandeja();
         StartShowSignalListener();

@@ -391,6 +391,8 @@ public partial class MainWindow : Window
 
         // ApplyConfigToUi no llena la lista de captura: se llena acá, al final de cada aplicación.
         RefreshAudioDevices();
+        // La pantalla en vivo muestra la estación que se acaba de aplicar (nueva, duplicada, importada…).
+        SetLiveUiState(IsStationRunning(_active));
     }
 
     private void BtnModeTx_Click(object sender, RoutedEventArgs e) => CambiarFuncion("encoder");
@@ -405,7 +407,7 @@ public partial class MainWindow : Window
         // Si el protocolo no se ofrece en la nueva función, ApplyConfigToUi toma el primero:
         // el puerto vuelve entonces al de omisión de ese protocolo.
         RefreshProtocolOptions();
-        if (!CboProtocolType.Items.OfType<ComboBoxItem>().Any(i => i.Tag?.ToString() == _active.ProtocolType))
+        if (!CboProtocolType.Items.OfType<ComboBoxItem>().Any(i => i.Tag?.ToString() == _active.Provider.Id))
             _active.ServerPort = 0;
         ApplyConfigToUi();
         SaveUiToConfig();

@@ -7,8 +7,6 @@ namespace EvvaDor;
 
 public partial class MainWindow : Window
 {
-    private static readonly int[] RecordBitrates = { 64, 96, 128, 160, 192, 256, 320 };
-
     /// <summary>Vacía en la config = "grabacion" en la carpeta de datos.</summary>
     private string RecordFolderPath => string.IsNullOrWhiteSpace(_config.RecordFolder)
         ? Path.Combine(App.AppDataPath, "grabacion")
@@ -43,13 +41,6 @@ public partial class MainWindow : Window
         _isApplyingConfig = true;
         try
         {
-            if (CboRecordFormat.Items.Count == 0)
-            {
-                CboRecordFormat.Items.Add(new ComboBoxItem { Content = "MP3", Tag = "mp3" });
-                CboRecordFormat.Items.Add(new ComboBoxItem { Content = "AAC (.m4a)", Tag = "aac" });
-                foreach (int kbps in RecordBitrates)
-                    CboRecordBitrate.Items.Add(new ComboBoxItem { Content = kbps + " kbps", Tag = kbps.ToString() });
-            }
             foreach (ComboBoxItem item in CboRecordFormat.Items)
                 if (item.Tag?.ToString() == _config.RecordFormat) { CboRecordFormat.SelectedItem = item; break; }
             foreach (ComboBoxItem item in CboRecordBitrate.Items)

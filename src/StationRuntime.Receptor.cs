@@ -13,7 +13,8 @@ public sealed partial class StationRuntime
             onState: running => _onState(id, running),
             onEnlace: ok => _onConnection(id, ok),
             onPeaks: (l, r) => _onPeaks(id, ADbfs(l), ADbfs(r)),
-            onSonando: titulo => { _st.RxSonando = titulo; _onSong(id, titulo); });
+            // RxSonando es lo que suena de la lista; el enlace propio (fuente 0) lo deja vacío.
+            onSonando: titulo => { _st.RxSonando = Playlist?.Actual > 0 ? titulo : ""; _onSong(id, titulo); });
         // La grabación toma el PCM de la playlist: float 48 kHz estéreo.
         AudioFormat = WaveFormat.CreateIeeeFloatWaveFormat(48_000, 2);
         lista.Pcm += (buf, n) => Audio?.Invoke(buf, n);

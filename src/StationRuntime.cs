@@ -49,7 +49,7 @@ public sealed partial class StationRuntime
     {
         DetenerEmisor();
         DetenerReceptor();
-        _st.IsLive = false;
+        _st.IsLive = _st.IsReconnecting = _st.IsSilent = false;
     }
 
     // ---------------- el emisor ----------------
