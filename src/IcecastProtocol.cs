@@ -14,9 +14,8 @@ public class IcecastProtocol : StreamProtocol
         // An empty username falls back to "source"; BuildMetadataPush applies the same rule, so
         // keep both in step.
         string user = string.IsNullOrWhiteSpace(s.Username) ? "source" : s.Username.Trim();
-        // The password goes into the URL unescaped, so characters like '@' or ':' in it change how
-        // the URL is parsed.
-        return $"icecast://{user}:{s.Password}@{Host(s, "localhost")}:{Port(s)}{NormalizeMount(s.Mount)}";
+        // ffmpeg decodes the credentials, so '@', ':' or '/' in them are escaped.
+        return $"icecast://{Uri.EscapeDataString(user)}:{Uri.EscapeDataString(s.Password)}@{Host(s, "localhost")}:{Port(s)}{NormalizeMount(s.Mount)}";
     }
 
     public override string[] Codecs => new[] { "aac", "mp3", "opus" };

@@ -63,7 +63,7 @@ public sealed class StationRecorder
                 {
                     FileName = FFmpegEncoder.Ruta,
                     Arguments = $"-hide_banner -loglevel error -f {(flotante ? "f32le" : "s16le")} -ar {fmt.SampleRate} -ac {fmt.Channels} -i pipe:0 " +
-                                $"-c:a {(aac ? "aac" : "libmp3lame")} -b:a {kbps}k -y \"{archivo}\"",
+                                $"-c:a {(aac ? "aac" : "libmp3lame")} -b:a {kbps}k" + (fmt.SampleRate > 48000 ? " -ar 48000" : "") + $" -y \"{archivo}\"",
                     UseShellExecute = false, RedirectStandardInput = true, RedirectStandardError = true,
                     CreateNoWindow = true
                 }

@@ -75,6 +75,8 @@ public sealed partial class StationRuntime
     // Si la salida está mandando; arranca en true para que un primer intento fallido ya cuente como corte.
     private volatile bool _enviando;
     private string? _ultimoMotivo;
+    // El último título del archivo, para volver a publicarlo cuando la salida (re)conecta.
+    private volatile string? _titulo;
     private long _ultimoProgreso;
 
     /// <summary>
@@ -349,7 +351,9 @@ public sealed partial class StationRuntime
                 }
             };
             p.Start();
-            Volatile.Write(ref _ultimoProgreso, Environment.TickCount64);
+            // Un SRT que escucha no avanza hasta que el otro extremo llama: no cuenta como trabado.
+            bool escucha = _st.Provider is SrtProtocol && string.Equals(_st.SrtMode, "listener", StringComparison.OrdinalIgnoreCase);
+            Volatile.Write(ref _ultimoProgreso, escucha ? long.MaxValue : Environment.TickCount64);
             _ffEmisor = p;
             if (ct.IsCancellationRequested) { MatarFfmpeg(p); return "detenida"; }
             var lector = Task.Run(() => LeerProgreso(p));
@@ -392,6 +396,7 @@ public sealed partial class StationRuntime
     private string? LeerProgreso(Process p)
     {
         string? error = null;
+        bool primera = true;
         try
         {
             string? linea;
@@ -401,9 +406,16 @@ public sealed partial class StationRuntime
                 if (m.Success)
                 {
                     Volatile.Write(ref _ultimoProgreso, Environment.TickCount64);
+                    // El servidor recién toma títulos con la fuente conectada: va de nuevo el último.
+                    if (primera)
+                    {
+                        primera = false;
+                        if (_titulo is { } t) PublicarTitulo(t);
+                    }
                     if (!_enviando)
                     {
                         _enviando = true;
+                        _ultimoMotivo = null;
                         _onState(_st.Id, true);
                         _onConnection(_st.Id, true);
                     }
@@ -434,6 +446,13 @@ public sealed partial class StationRuntime
     {
         if (ct.IsCancellationRequested) return;
         _onSong(_st.Id, titulo);
+        _titulo = titulo;
+        PublicarTitulo(titulo);
+    }
+
+    /// <summary>El título al admin de Icecast o Shoutcast; un fallo queda en el log y nunca corta el aire.</summary>
+    private void PublicarTitulo(string titulo)
+    {
         // RENTATEC: el webhook del propio MetadataWatcher ya lo publica.
         if (_st.Provider.Metadata is not (MetaMode.IcecastAdmin or MetaMode.ShoutcastAdmin)) return;
         if (_st.Provider.BuildMetadataPush(_st, titulo) is not { } push) return;

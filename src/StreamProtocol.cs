@@ -105,14 +105,15 @@ public abstract class StreamProtocol
 
     /// <summary>
     /// FFmpeg's srt options. SrtLatency is in ms and ffmpeg takes microseconds, so 1000 becomes
-    /// latency=1000000. The stream id is escaped; the custom parameters go on as typed.
+    /// latency=1000000. ffmpeg hands the stream id to SRT exactly as written (no %-decoding), so it
+    /// goes raw, like the custom parameters.
     /// </summary>
     protected static string BuildSrtQuery(Station s, string mode, string? streamId)
     {
         var q = new List<string> { "mode=" + mode, "latency=" + (s.SrtLatency * 1000L) };
         if (!string.IsNullOrEmpty(s.SrtPassphrase)) q.Add("passphrase=" + s.SrtPassphrase);
         if (s.SrtPbKeyLen > 0) q.Add("pbkeylen=" + s.SrtPbKeyLen);
-        if (!string.IsNullOrWhiteSpace(streamId)) q.Add("streamid=" + Uri.EscapeDataString(streamId.Trim()));
+        if (!string.IsNullOrWhiteSpace(streamId)) q.Add("streamid=" + streamId.Trim());
         string extra = (s.SrtCustomParams ?? "").Trim().TrimStart('?', '&');
         if (extra.Length > 0) q.Add(extra);
         return string.Join("&", q);

@@ -159,7 +159,7 @@ public class EmitterTests
         {
             // Nadie escucha: ffmpeg no conecta y termina.
             Assert.True(Esperar(() => ev.Conexion.Contains(false), 10000));
-            Assert.Contains(ev.Log, l => l.Contains("se cortó"));
+            Assert.True(Esperar(() => ev.Log.Any(l => l.Contains("se cortó")), 10000));
             Assert.DoesNotContain(ev.Log, l => l.Contains("live/clave"));
 
             server.Start();
@@ -240,7 +240,7 @@ public class EmitterTests
                 Escribir(s, "invalid password\r\n");
             }
             Assert.True(Esperar(() => ev.Conexion.Contains(false), 5000));
-            Assert.Contains(ev.Log, l => l.Contains("invalid password"));
+            Assert.True(Esperar(() => ev.Log.Any(l => l.Contains("invalid password")), 10000));
 
             // El reintento llega y, con el OK, la estación vuelve a mandar.
             var segunda = server.AcceptTcpClientAsync();

@@ -40,10 +40,10 @@ public class ProtocolTests
         var st = St("SRT", s =>
         {
             s.ServerPort = 9000; s.SrtLatency = 800; s.SrtPassphrase = "clave secreta1";
-            s.SrtPbKeyLen = 16; s.SrtStreamId = "#!::r=a b"; s.SrtCustomParams = "&maxbw=0";
+            s.SrtPbKeyLen = 16; s.SrtStreamId = " #!::r=a b"; s.SrtCustomParams = "&maxbw=0";
         });
         Assert.Equal("srt://radio.test:9000?mode=caller&latency=800000&passphrase=clave secreta1&pbkeylen=16"
-                     + "&streamid=%23%21%3A%3Ar%3Da%20b&maxbw=0", st.GetConstructedUrl());
+                     + "&streamid=#!::r=a b&maxbw=0", st.GetConstructedUrl());
         Assert.DoesNotContain("secreta1", st.GetDisplayUrl());
 
         st.SrtMode = "listener"; st.ServerHost = ""; st.SrtPassphrase = ""; st.SrtPbKeyLen = 0; st.SrtStreamId = ""; st.SrtCustomParams = "";
@@ -65,8 +65,8 @@ public class ProtocolTests
     [Fact]
     public void Icecast_con_usuario_y_montaje_por_omision()
     {
-        var st = St("ICECAST", s => { s.Username = " "; s.Password = "pw"; s.Mount = ""; });
-        Assert.Equal("icecast://source:pw@radio.test:8000/stream", st.GetConstructedUrl());
+        var st = St("ICECAST", s => { s.Username = " "; s.Password = "p@w/"; s.Mount = ""; });
+        Assert.Equal("icecast://source:p%40w%2F@radio.test:8000/stream", st.GetConstructedUrl());
         Assert.Equal("icecast://source:••••@radio.test:8000/stream", st.GetDisplayUrl());
         st.Mount = "//radio";
         Assert.EndsWith(":8000/radio", st.GetConstructedUrl());
@@ -97,8 +97,8 @@ public class ProtocolTests
     [Theory]
     [InlineData("RENTATEC_RTMP", "r=live/miradio,u=abc123", "", "rtmp://stream.radiohost.example:1936/miradio?user=abc123")]
     [InlineData("RENTATEC_RTMP", "miradio", "abc123", "rtmp://stream.radiohost.example:1936/miradio?user=abc123")]
-    [InlineData("RENTATEC_SRT", "r=live/miradio,u=abc123", "", "srt://stream.radiohost.example:10080?mode=caller&latency=1000000&streamid=%23%21%3A%3Ar%3Dlive%2Fmiradio%2Cm%3Dpublish%2Cu%3Dabc123")]
-    [InlineData("RENTATEC_SRT", "live/miradio/", "abc123", "srt://stream.radiohost.example:10080?mode=caller&latency=1000000&streamid=%23%21%3A%3Ar%3Dlive%2Fmiradio%2Cm%3Dpublish%2Cu%3Dabc123")]
+    [InlineData("RENTATEC_SRT", "r=live/miradio,u=abc123", "", "srt://stream.radiohost.example:10080?mode=caller&latency=1000000&streamid=#!::r=live/miradio,m=publish,u=abc123")]
+    [InlineData("RENTATEC_SRT", "live/miradio/", "abc123", "srt://stream.radiohost.example:10080?mode=caller&latency=1000000&streamid=#!::r=live/miradio,m=publish,u=abc123")]
     public void Rentatec_con_token_pegado_o_clave_aparte(string tipo, string token, string clave, string url)
     {
         var st = St(tipo, s => { s.StreamKey = token; s.RentatecKey = clave; });
@@ -111,7 +111,7 @@ public class ProtocolTests
     public void Rentatec_srt_recibe_con_el_usuario_solo()
     {
         var st = St("RENTATEC_SRT", s => s.StreamKey = "miradio");
-        Assert.Equal("srt://stream.radiohost.example:10080?mode=caller&latency=1000000&streamid=%23%21%3A%3Ar%3Dlive%2Fmiradio%2Cm%3Drequest",
+        Assert.Equal("srt://stream.radiohost.example:10080?mode=caller&latency=1000000&streamid=#!::r=live/miradio,m=request",
                      st.GetReceiveUrl());
     }
 

@@ -80,8 +80,8 @@ public class RecorderTests : IDisposable
         var rec = new StationRecorder(_log.Enqueue, parado.Set);
         var fmt = new WaveFormat(44100, 16, 1);
         var toma = rec.Grabar(_dir, "Radio Dos", fmt, "mp3", 64);
-        rec.Limitar(TimeSpan.FromMilliseconds(500));
         Alimentar(toma!, fmt);
+        rec.Limitar(TimeSpan.FromMilliseconds(500));
 
         Assert.True(parado.Wait(TimeSpan.FromSeconds(10)), string.Join("\n", _log));
         Assert.False(rec.IsRecording);
