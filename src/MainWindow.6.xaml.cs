@@ -243,11 +243,8 @@ public partial class MainWindow : Window
     private void UpdateUrlPreview()
     {
         bool rx = _active.IsDecoder;
-        string url = rx ? _active.GetReceiveUrl() : _active.GetDisplayUrl();
-        // La URL de recepción no pasa por el enmascarado: se tapa la clave SRT a mano.
-        if (rx && !string.IsNullOrEmpty(_active.SrtPassphrase))
-            url = url.Replace(_active.SrtPassphrase, "••••");
-        TxtUrlPreview.Text = url;
+        // La URL de recepción no pasa por el enmascarado de la de envío: se tapa la clave SRT.
+        TxtUrlPreview.Text = rx ? StreamProtocol.Enmascarar(_active.GetReceiveUrl(), _active.SrtPassphrase) : _active.GetDisplayUrl();
         LblUrlPreview.Content = rx ? "URL de recepción" : "URL de destino";
 
         if (EsperaConexion())

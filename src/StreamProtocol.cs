@@ -120,7 +120,7 @@ public abstract class StreamProtocol
     }
 
     /// <summary>Tapa cada secreto no vacío, tal cual y escapado, con puntos.</summary>
-    protected static string Enmascarar(string url, params string?[] secretos)
+    internal static string Enmascarar(string url, params string?[] secretos)
     {
         foreach (var secreto in secretos)
             if (!string.IsNullOrEmpty(secreto))
