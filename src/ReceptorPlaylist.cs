@@ -120,8 +120,10 @@ namespace EvvaDor
         private List<Fuente> Fuentes()
         {
             var l = new List<Fuente> { new("enlace", _st.GetReceiveUrl(), "Enlace de la estación") };
-            foreach (var it in _st.RxPlaylist ?? new())
-                if (!string.IsNullOrWhiteSpace(it.Ruta)) l.Add(new(it.Tipo, it.Ruta!.Trim(), it.Nombre));
+            // Sin la casilla de respaldo, el receptor vive solo de su enlace.
+            if (_st.FailoverEnabled)
+                foreach (var it in _st.RxPlaylist ?? new())
+                    if (!string.IsNullOrWhiteSpace(it.Ruta)) l.Add(new(it.Tipo, it.Ruta!.Trim(), it.Nombre));
             return l;
         }
 

@@ -27,13 +27,12 @@ public class ReceiverTests
         return ms.ToArray();
     }
 
-    [Fact]
-    public void Receptor_sin_emisor_pasa_a_la_url_de_la_lista_y_Stop_lo_termina()
+    /// <summary>Sirve el tono por HTTP en 127.0.0.1 y cuenta los pedidos.</summary>
+    private static HttpListener Servir(out string url, Action alPedir)
     {
-        Ayuda.EnlazarFfmpeg();
         var wav = Wav();
         var http = new HttpListener();
-        var url = $"http://127.0.0.1:{Ayuda.PuertoLibre()}/";
+        url = $"http://127.0.0.1:{Ayuda.PuertoLibre()}/";
         http.Prefixes.Add(url);
         http.Start();
         _ = Task.Run(async () =>
@@ -43,6 +42,7 @@ public class ReceiverTests
                 try
                 {
                     var ctx = await http.GetContextAsync();
+                    alPedir();
                     ctx.Response.ContentType = "audio/wav";
                     ctx.Response.ContentLength64 = wav.Length;
                     await ctx.Response.OutputStream.WriteAsync(wav);
@@ -51,12 +51,20 @@ public class ReceiverTests
                 catch { }
             }
         });
+        return http;
+    }
+
+    [Fact]
+    public void Receptor_sin_emisor_pasa_a_la_url_de_la_lista_y_Stop_lo_termina()
+    {
+        Ayuda.EnlazarFfmpeg();
+        var http = Servir(out var url, () => { });
 
         // El enlace propio: SRT caller a un puerto de loopback donde nadie emite.
         var st = new Station
         {
             StationMode = "decoder", ProtocolType = "SRT", SrtMode = "caller",
-            ServerHost = "127.0.0.1", ServerPort = Ayuda.PuertoLibre(), FailoverSeconds = 3,
+            ServerHost = "127.0.0.1", ServerPort = Ayuda.PuertoLibre(), FailoverSeconds = 3, FailoverEnabled = true,
             RxPlaylist = { new RxItem { Tipo = "url", Ruta = url + "tono.wav" } }
         };
         var canciones = new ConcurrentQueue<string>();
@@ -93,5 +101,35 @@ public class ReceiverTests
         Assert.False(st.IsLive);
         Assert.Equal("", st.RxSonando);
         Assert.Null(rt.Playlist);
+    }
+
+    [Fact]
+    public void Receptor_sin_la_casilla_de_respaldo_no_pasa_a_la_lista()
+    {
+        Ayuda.EnlazarFfmpeg();
+        var pedidos = 0;
+        var http = Servir(out var url, () => Interlocked.Increment(ref pedidos));
+        var st = new Station
+        {
+            StationMode = "decoder", ProtocolType = "SRT", SrtMode = "caller",
+            ServerHost = "127.0.0.1", ServerPort = Ayuda.PuertoLibre(), FailoverSeconds = 3, FailoverEnabled = false,
+            RxPlaylist = { new RxItem { Tipo = "url", Ruta = url + "tono.wav" } }
+        };
+        var rt = new StationRuntime(st, _ => { }, (_, _, _, _) => { }, (_, _) => { },
+            (_, _) => { }, (_, _) => { }, (_, _) => { }, (_, _, _) => { });
+        try
+        {
+            rt.StartReceiver();
+            // Pasado el plazo de caída y el reintento, sigue en su enlace.
+            Thread.Sleep(10_000);
+            Assert.Equal(0, rt.Playlist!.Actual);
+            Assert.Equal("", st.RxSonando);
+            Assert.Equal(0, Volatile.Read(ref pedidos));
+        }
+        finally
+        {
+            rt.Stop();
+            http.Stop();
+        }
     }
 }
