@@ -9,10 +9,7 @@ public class FFmpegEncoder
     private static bool? _enPath;
     private static bool? _fdk;
 
-    /// <summary>
-    /// ffmpeg.exe junto al programa; si no está, "ffmpeg.exe" a secas para que lo busque el PATH
-    /// (lo mismo que hace <see cref="ReceptorPlaylist"/>).
-    /// </summary>
+    /// <summary>ffmpeg.exe junto al programa; si no está, "ffmpeg.exe" a secas para que lo busque el PATH.</summary>
     internal static string Ruta
     {
         get

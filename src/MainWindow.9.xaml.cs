@@ -13,16 +13,8 @@ public partial class MainWindow : Window
     private string _oyentesDe = "";
     private DispatcherTimer? _oyentesTimer;
 
-    /// <summary>
-    /// Shoutcast v1 only serves its status pages to a browser-like User-Agent; other clients get
-    /// the audio stream instead.
-    /// </summary>
-    private static HttpClient CrearHttpFront()
-    {
-        var http = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
-        http.DefaultRequestHeaders.UserAgent.ParseAdd("Mozilla/5.0 (EvvaDor)");
-        return http;
-    }
+    /// <summary>Para leer los oyentes: se presenta como navegador, como exige Shoutcast.</summary>
+    private static HttpClient CrearHttpFront() => StationRuntime.CrearHttpNavegador(TimeSpan.FromSeconds(5));
 
     /// <summary>Muestra la pantalla simple o la ventana completa según <c>UiMode</c>.</summary>
     private void AplicarModoUi()

@@ -42,7 +42,7 @@ namespace EvvaDor
         private readonly Action<bool> _onEnlace;
         private readonly Action<float, float> _onPeaks;
         private readonly Action<string> _onSonando;
-        private readonly string _ffmpeg = "ffmpeg.exe";
+        private readonly string _ffmpeg = FFmpegEncoder.Ruta;
 
         private CancellationTokenSource? _cts;
         private CancellationTokenSource? _itemCts;
@@ -72,8 +72,6 @@ namespace EvvaDor
                                 Action<string> onSonando)
         {
             _st = st; _log = log; _onStats = onStats; _onState = onState; _onEnlace = onEnlace; _onPeaks = onPeaks; _onSonando = onSonando;
-            var local = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ffmpeg.exe");
-            if (File.Exists(local)) _ffmpeg = local;
         }
 
         public void Start()

@@ -62,7 +62,7 @@ public sealed partial class StationRuntime
     private const int SegundosSinProgreso = 20;
     // Pico por debajo del cual el audio cuenta como silencio absoluto (-90 dBFS, el piso del vúmetro).
     private const float PisoSilencio = 0.0000316f;
-    private static readonly HttpClient HttpTitulos = CrearHttpTitulos();
+    private static readonly HttpClient HttpTitulos = CrearHttpNavegador(TimeSpan.FromSeconds(10));
 
     private IWaveIn? _captura;
     private CancellationTokenSource? _ctsEmisor;
@@ -475,10 +475,13 @@ public sealed partial class StationRuntime
         });
     }
 
-    private static HttpClient CrearHttpTitulos()
+    /// <summary>
+    /// El admin.cgi de Shoutcast y sus páginas de estado solo atienden a quien se presenta como
+    /// navegador; a los demás les mandan el audio. La ventana lo usa también para los oyentes.
+    /// </summary>
+    internal static HttpClient CrearHttpNavegador(TimeSpan espera)
     {
-        var http = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
-        // El admin.cgi de Shoutcast solo atiende a clientes que se presentan como navegador.
+        var http = new HttpClient { Timeout = espera };
         http.DefaultRequestHeaders.UserAgent.ParseAdd("Mozilla/5.0 (EvvaDor)");
         return http;
     }
