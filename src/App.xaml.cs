@@ -186,8 +186,9 @@ namespace EvvaDor
                     string exe = System.Diagnostics.Process.GetCurrentProcess().MainModule?.FileName ?? "";
                     // The new copy must not find this one's mutex, or it signals us and quits.
                     _mutex?.Dispose();
+                    // Con los mismos argumentos: una prueba con --appdata vuelve a su carpeta.
                     if (exe.Length > 0)
-                        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(exe) { UseShellExecute = true });
+                        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(exe, System.Environment.GetCommandLineArgs()[1..]) { UseShellExecute = true });
                 }
                 catch { }
             }

@@ -109,13 +109,14 @@ namespace EvvaDor
             }
             else
             {
-                return MigrateLegacy(json);
+                // Un perfil importado no toca el config.json: lo guarda quien lo aplica.
+                return MigrateLegacy(json, guardar: false);
             }
         }
 
         // ---------------- Migración ----------------
 
-        private static AppConfig MigrateLegacy(string json)
+        private static AppConfig MigrateLegacy(string json, bool guardar = true)
         {
             var legacy = JsonSerializer.Deserialize<LegacyConfig>(json, AppConfig.Opciones) ?? new LegacyConfig();
 
@@ -147,15 +148,16 @@ namespace EvvaDor
             config.Stations.Add(station);
             config.ActiveStationId = station.Id;
 
-            // Writes the upgraded schema at once, so the legacy path runs only the first time this
-            // file is read.
-            Save(config);
+            // When read from config.json, writes the upgraded schema at once, so the legacy path runs
+            // only the first time this file is read.
+            if (guardar) Save(config);
             return config;
         }
 
         // ---------------- Guardado ----------------
 
-        public static void Save(AppConfig config)
+        /// <summary>Escribe config.json; false si no se pudo (el motivo queda en el log).</summary>
+        public static bool Save(AppConfig config)
         {
             try
             {
@@ -179,12 +181,14 @@ namespace EvvaDor
                 // The move with overwrite swaps in the new file in one step; if it fails, the old
                 // main file stays in place.
                 File.Move(tempPath, ConfigFilePath, overwrite: true);
+                return true;
             }
             catch (Exception ex)
             {
-                // Save failures are only logged, so callers can't tell whether the settings
-                // reached disk.
-                Console.WriteLine($"Error saving config: {ex.Message}");
+                // The failure goes to the log file and to the caller, which tells the user when
+                // the save was asked for.
+                FileLog.Write($"Error al guardar la configuración: {ex.Message}");
+                return false;
             }
         }
     }

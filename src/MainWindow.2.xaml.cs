@@ -282,10 +282,10 @@ namespace EvvaDor
         }
 
         // Guardar UI a config
-        private void SaveUiToConfig()
+        private bool SaveUiToConfig()
         {
             // Does nothing while the UI is being filled from the config.
-            if (_isApplyingConfig) return;
+            if (_isApplyingConfig) return true;
 
             if (CboProtocolType != null && CboProtocolType.SelectedItem is ComboBoxItem protoItem)
                 _active.ProtocolType = protoItem.Tag?.ToString() ?? "SRT";
@@ -386,8 +386,8 @@ namespace EvvaDor
             }
 
             // Writes the whole config, so global options and the active station are saved
-            // together.
-            ConfigManager.Save(_config);
+            // together; false when config.json could not be written.
+            return ConfigManager.Save(_config);
         }
 
         // Registro de logs
@@ -416,7 +416,7 @@ namespace EvvaDor
         {
             try
             {
-                SaveUiToConfig();
+                if (!SaveUiToConfig()) throw new System.IO.IOException("no se pudo escribir config.json (detalle en log.txt).");
                 LogToConsole("Sistema: Ajustes guardados correctamente en config.json.");
                 RentatecDialog.Info(this, "Ajustes guardados", "Los ajustes se han guardado con éxito.");
             }
@@ -452,7 +452,7 @@ namespace EvvaDor
                         _config = imported;
                         ApplyConfigToUi();
                         RefreshStationsList();
-                        SaveUiToConfig();
+                        if (!SaveUiToConfig()) throw new System.IO.IOException("no se pudo escribir config.json (detalle en log.txt).");
                         LogToConsole($"Sistema: Configuración importada desde {dialog.FileName}");
                         RentatecDialog.Info(this, "Configuración importada", "Configuración importada y aplicada con éxito.");
                     }

@@ -466,7 +466,7 @@ public partial class MainWindow : Window
 
     private void BtnRxAddUrl_Click(object sender, RoutedEventArgs e)
     {
-        string url = InputDialog.Ask(this, "Agregar URL", "Dirección de la radio, el audio o el video (http, https, srt…):", "").Trim();
+        string url = InputDialog.Ask(this, "Agregar URL", "Dirección de la radio, el audio o el video (http, https, srt…):", "")?.Trim() ?? "";
         if (url.Length == 0) return;
         CambiarPlaylist(l => { l.Add(new RxItem { Tipo = "url", Ruta = url }); return l.Count - 1; });
     }

@@ -83,10 +83,12 @@ public partial class MainWindow : Window
     {
         // Set before Close so Window_Closing skips the minimize-to-tray path and really closes.
         _isExplicitClose = true;
+        Close();
+        // "Seguir al aire" cancels the close and clears the flag: everything stays as it was.
+        if (!_isExplicitClose) return;
         StopVuMeter();
         StopStreaming();
         _notifyIcon?.Dispose();
-        Close();
         // Shutdown follows Close so the app exits even when other windows remain open.
         Application.Current.Shutdown();
     }
@@ -232,6 +234,8 @@ public partial class MainWindow : Window
             if (!RentatecDialog.Confirm(this, "Confirmar cierre", msg, "Cerrar todo", "Seguir al aire"))
             {
                 e.Cancel = true;
+                // The next close asks again whether to go to the tray.
+                _isExplicitClose = false;
                 return;
             }
         }
@@ -453,7 +457,8 @@ public partial class MainWindow : Window
         // Pending edits of the current station are saved before the new station becomes active.
         SaveUiToConfig();
         string suggestion = "Nueva Radio " + (_config.Stations.Count + 1);
-        string name = InputDialog.Ask(this, "Nueva estación", "Nombre de la nueva estación:", suggestion);
+        string? name = InputDialog.Ask(this, "Nueva estación", "Nombre de la nueva estación:", suggestion);
+        if (name is null) return;
         var st = new Station { Name = string.IsNullOrWhiteSpace(name) ? suggestion : name };
         _config.Stations.Add(st);
         _config.ActiveStationId = st.Id;
@@ -489,7 +494,7 @@ public partial class MainWindow : Window
     private void BtnRenameStation_Click(object sender, RoutedEventArgs e)
     {
         var st = _config.Active;
-        string name = InputDialog.Ask(this, "Renombrar estación", "Nuevo nombre para la estación:", st.Name);
+        string? name = InputDialog.Ask(this, "Renombrar estación", "Nuevo nombre para la estación:", st.Name);
         if (string.IsNullOrWhiteSpace(name)) return;
         st.Name = name.Trim();
         ConfigManager.Save(_config);

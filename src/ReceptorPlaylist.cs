@@ -338,6 +338,8 @@ namespace EvvaDor
                     Matar(pArch);
                 });
                 Bombear(pArch, v, null);
+                // Al cerrar la tubería el ffmpeg termina solo; se le da un momento antes de matarlo.
+                pArch.WaitForExit(1500);
                 Matar(pArch);
                 await vigia;
                 _proc = null;
@@ -670,10 +672,11 @@ namespace EvvaDor
             try
             {
                 MMDevice? dev = null;
-                var enumerator = new MMDeviceEnumerator();
+                using var enumerator = new MMDeviceEnumerator();
                 if (!string.IsNullOrWhiteSpace(_st.OutputDevice))
                     foreach (var d in enumerator.EnumerateAudioEndPoints(DataFlow.Render, DeviceState.Active))
                         if (d.FriendlyName == _st.OutputDevice) { dev = d; break; }
+                        else d.Dispose();
                 if (dev is null)
                 {
                     dev = enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
@@ -722,7 +725,8 @@ namespace EvvaDor
 
         private void Encolar(byte[] buf, int n)
         {
-            if (!AbrirSalida()) return;
+            // Tras Stop el bombeo puede seguir vaciando la tubería: ya no se abre otra salida.
+            if (_cts?.IsCancellationRequested != false || !AbrirSalida()) return;
             var pcm = _pcm; var s = _out;
             if (pcm is null || s is null) return;
 
