@@ -219,17 +219,17 @@ public partial class MainWindow : Window
         bool recording = _recorder is not null && _recorder.IsRecording;
         if (liveCount > 0 || recording)
         {
-            int emisores = 0;
+            int receptores = 0;
             foreach (var st in _config.Stations)
-                if (st.IsDecoder && _runtimes.ContainsKey(st.Id)) emisores++;
-            int emAire = liveCount - emisores;
+                if (st.IsDecoder && _runtimes.ContainsKey(st.Id)) receptores++;
+            int emAire = liveCount - receptores;
             // e.g. 3 runtimes with 1 receiver gives "2 radio(s) al aire y 1 receptor(es)
             // activo(s)".
-            string que = emAire > 0 && emisores > 0
-                ? $"{emAire} radio(s) al aire y {emisores} receptor(es) activo(s)"
-                : emisores > 0 ? $"{emisores} receptor(es) recibiendo audio" : $"{emAire} radio(s) al aire";
+            string resumen = emAire > 0 && receptores > 0
+                ? $"{emAire} radio(s) al aire y {receptores} receptor(es) activo(s)"
+                : receptores > 0 ? $"{receptores} receptor(es) recibiendo audio" : $"{emAire} radio(s) al aire";
             string msg = liveCount > 0
-                ? "Hay " + que + (recording ? " y una grabación en curso" : "") + ".\n¿Cerrar de todas formas?"
+                ? "Hay " + resumen + (recording ? " y una grabación en curso" : "") + ".\n¿Cerrar de todas formas?"
                 : "Hay una grabación en curso.\n¿Cerrar de todas formas?";
             if (!RentatecDialog.Confirm(this, "Confirmar cierre", msg, "Cerrar todo", "Seguir al aire"))
             {
@@ -619,8 +619,7 @@ public partial class MainWindow : Window
             // Any mode other than "Capture" is treated as an input device; "Capture" uses an
             // output (loopback) device.
             bool input = st.CaptureMode != "Capture";
-            string? val = st.ValidateForBroadcast();
-            if (val is null && ResolveDevice(st.AudioDevice, input) is not null)
+            if (st.ValidateForBroadcast() is null && ResolveDevice(st.AudioDevice, input) is not null)
             {
                 LogToConsole($"Auto-inicio: poniendo al aire \"{st.Name}\"…");
                 StartStation(st);
@@ -779,7 +778,7 @@ public partial class MainWindow : Window
 
     private void OnStationState(string id, bool running)
     {
-        // Sólo registramos en consola
+        // La parada queda en consola; un receptor además refresca su fila e indicadores.
         if (!running) LogToConsole("FFmpeg: la codificación se detuvo (reintentando si aplica).");
         if (_config.Stations.Exists(x => x.Id == id && x.IsDecoder)) Dispatcher.BeginInvoke(new RefrescoEstacion { ventana = this, id = id }.Ejecutar);
     }
@@ -799,15 +798,15 @@ public partial class MainWindow : Window
             if (st.IsDecoder) new RefrescoEstacion { ventana = this, id = id }.Ejecutar();
             // No mostrar ruido por los textos de estado internos del motor: cada
             // evento crítico se reporta por su propio callback (caída/recup./silencio).
-            string tl = (title ?? "").Trim(),
-                   tu = tl.ToUpperInvariant();
+            string texto = (title ?? "").Trim(),
+                   mayusculas = texto.ToUpperInvariant();
             // Engine status texts arrive through the same callback and are filtered here, so only
             // real titles are logged.
-            if (tl.Length == 0
-                || tu.Contains("EN VIVO") || tu.Contains("RECUPERADO")
-                || tu.Contains("SIN SEÑAL") || tu.Contains("SIN AUDIO")
-                || tu.Contains("SIN INFO") || tu.Contains("RECONECT")
-                || tl.StartsWith("📥") || tl.StartsWith("⚠") || tl.StartsWith("·"))
+            if (texto.Length == 0
+                || mayusculas.Contains("EN VIVO") || mayusculas.Contains("RECUPERADO")
+                || mayusculas.Contains("SIN SEÑAL") || mayusculas.Contains("SIN AUDIO")
+                || mayusculas.Contains("SIN INFO") || mayusculas.Contains("RECONECT")
+                || texto.StartsWith("📥") || texto.StartsWith("⚠") || texto.StartsWith("·"))
                 return;
             LogToConsole($"♪ \"{st.Name}\" suena: {title}");
         });
