@@ -95,7 +95,7 @@ namespace EvvaDor
             }
         }
 
-        // ---------------- Parseo de Perfil (PC -> Móvil) ----------------
+        // ---------------- Parseo de un perfil importado ----------------
         public static AppConfig ParseJson(string json)
         {
             using var doc = JsonDocument.Parse(json);
@@ -161,8 +161,7 @@ namespace EvvaDor
         {
             try
             {
-                var jsonOptions = new JsonSerializerOptions { WriteIndented = true, NumberHandling = System.Text.Json.Serialization.JsonNumberHandling.AllowNamedFloatingPointLiterals };
-                var json = JsonSerializer.Serialize(config, jsonOptions);
+                var json = JsonSerializer.Serialize(config, AppConfig.Opciones);
 
                 string tempPath = ConfigFilePath + ".tmp";
                 // Writing to a temporary file first means a failed write never leaves a

@@ -482,12 +482,7 @@ namespace EvvaDor
                     // Unsaved edits in the form are collected and saved before export, so the
                     // exported file matches the screen. This also writes the regular config file.
                     SaveUiToConfig();
-                    var options = new JsonSerializerOptions
-                    {
-                        WriteIndented = true,
-                        NumberHandling = System.Text.Json.Serialization.JsonNumberHandling.AllowNamedFloatingPointLiterals
-                    };
-                    var json = JsonSerializer.Serialize(_config, options);
+                    var json = JsonSerializer.Serialize(_config, AppConfig.Opciones);
                     System.IO.File.WriteAllText(dialog.FileName, json);
                     LogToConsole($"Sistema: Configuración exportada a {dialog.FileName}");
                     RentatecDialog.Info(this, "Configuración exportada", "Configuración exportada con éxito.");
@@ -504,8 +499,7 @@ namespace EvvaDor
         {
             // Input is rejected if it contains any non-digit, so minus signs and decimal points
             // cannot be typed. This handler only sees typed text, not pasted text.
-            Regex regex = new Regex("[^0-9]+");
-            e.Handled = regex.IsMatch(e.Text);
+            e.Handled = Regex.IsMatch(e.Text, "[^0-9]+");
         }
     }
 }

@@ -535,12 +535,12 @@ public partial class MainWindow : Window
         ActualizarBotonesRx();
 
         if (LblRxPlaylist == null) return;
-        string lista = items.Count == 0 ? "Sin respaldo: solo el enlace de la estación" : $"{items.Count} fuente(s) de respaldo";
+        string resumen = items.Count == 0 ? "Sin respaldo: solo el enlace de la estación" : $"{items.Count} fuente(s) de respaldo";
         string ahora = playlist is null ? "receptor detenido"
             : estado.suena == 0 ? "suena el enlace"
             : estado.suena > 0 && estado.suena <= items.Count ? "suena " + items[estado.suena - 1].Nombre
             : "buscando señal";
         if (playlist is not null && estado.suena != 0 && playlist.EstaCaida(0)) ahora += " · ⚠ enlace caído";
-        LblRxPlaylist.Text = lista + " · " + ahora;
+        LblRxPlaylist.Text = resumen + " · " + ahora;
     }
 }

@@ -15,15 +15,14 @@ public partial class MainWindow : Window
     // Cliente compartido (timeout de 6 s)
     private static readonly HttpClient _alertHttp = new HttpClient { Timeout = TimeSpan.FromSeconds(6) };
 
+    // Prefijo visual por estado: ▶ = sonando ahora; ⚠ = caída
     /// <summary>
-    /// Order matters: a station that is both playing and dropped shows ▶, and ⚠ is checked only
+    /// Order matters: a source that is both playing and dropped shows ▶, and ⚠ is checked only
     /// when a playlist is present. The three-space fallback keeps names aligned with the prefixed
     /// rows.
     /// </summary>
-    private static string PrefijoEstado(int i, ref EstadoReceptor a)
-    { if (i == a.suena) return "▶ "; if (a.lista != null && a.lista.EstaCaida(i)) return "⚠ "; return "   "; }
-
-    // Prefijo visual por estado: ▶ = sonando ahora; ⚠ = caída
+    private static string PrefijoEstado(int fuente, ref EstadoReceptor estado)
+    { if (fuente == estado.suena) return "▶ "; if (estado.lista != null && estado.lista.EstaCaida(fuente)) return "⚠ "; return "   "; }
 
     // Etiquetas visibles de codec
     private static readonly Dictionary<string, string> CodecLabels = new()
@@ -59,19 +58,13 @@ public partial class MainWindow : Window
             ventana.UpdateProtocolIndicator();
 
             // Re-renderizar RX Playlist solo si el panel RX está visible
-            var panel = ventana.PanelRespaldo;
             // The pattern also fails on a null panel, so a missing panel is skipped instead of
             // throwing.
-            if (panel is { Visibility: Visibility.Visible })
+            if (ventana.PanelRespaldo is { Visibility: Visibility.Visible })
                 ventana.RefreshRxPlaylist();
         }
     }
 
-    /// <summary>
-    /// Auto layout lets the runtime reorder fields, so this struct must never be passed to native
-    /// code or rely on a fixed memory layout.
-    /// </summary>
-    [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
     private struct EstadoReceptor
     {
         public int suena;
