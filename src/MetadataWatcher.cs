@@ -73,7 +73,7 @@ namespace EvvaDor
         {
             Task.Run(async () =>
             {
-                // Short delay before the first read, matching the change handler, so Start returns
+                // Short delay before the first read (the change handler waits 200 ms), so Start returns
                 // before the file is processed.
                 await Task.Delay(100);
                 ProcessFileUpdate();

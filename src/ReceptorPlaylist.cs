@@ -22,8 +22,8 @@ namespace EvvaDor
     /// </summary>
     public sealed class ReceptorPlaylist
     {
-        private const int SampleRate = 48_000;
-        private const int Channels = 2;
+        internal const int SampleRate = 48_000;
+        internal const int Channels = 2;
         private static readonly TimeSpan Colchon = TimeSpan.FromMilliseconds(500);
         // Tope del colchón: si el buffer se llena más rápido de lo que se vacía,
         // se poda lo más viejo primero para no sumarle segundos al delay.
@@ -121,7 +121,7 @@ namespace EvvaDor
             // Sin la casilla de respaldo, el receptor vive solo de su enlace.
             if (_st.FailoverEnabled)
                 foreach (var it in _st.RxPlaylist ?? new())
-                    if (!string.IsNullOrWhiteSpace(it.Ruta)) l.Add(new(it.Tipo, it.Ruta!.Trim(), it.Nombre));
+                    if (!string.IsNullOrWhiteSpace(it.Ruta)) l.Add(new(it.Tipo, it.Ruta.Trim(), it.Nombre));
             return l;
         }
 
@@ -397,7 +397,7 @@ namespace EvvaDor
         private async Task Tanteo(CancellationToken ct)
         {
             try { await Task.Delay(EsperaTanteo * 1000, ct); } catch { return; }
-            var rr = 0;
+            var turno = 0;
             while (!ct.IsCancellationRequested)
             {
                 try
@@ -411,8 +411,8 @@ namespace EvvaDor
                             .Where(j => fuentes[j].EsSenal).ToList();
                         if (candidatas.Count > 0)
                         {
-                            rr %= candidatas.Count;
-                            var j = candidatas[rr++];
+                            turno %= candidatas.Count;
+                            var j = candidatas[turno++];
                             var lista = await Tantear(fuentes[j], j, ct);
                             if (lista is not null)
                             {
@@ -427,7 +427,7 @@ namespace EvvaDor
                                     QuitarCaida(fuentes[lista.Indice]);
                                     // La preparada queda visible antes de apuntar a la señal.
                                     Descartar(Interlocked.Exchange(ref _enEspera, lista));
-                                    rr = 0;
+                                    turno = 0;
                                     var esperar = _st.RxEsperarCancion && !fuentes[Math.Min(_actual, fuentes.Count - 1)].EsSenal;
                                     _log($"Playlist: \"{fuentes[lista.Indice].Nombre}\" volvió y está estable {SegundosParaVolver} s; " +
                                          (esperar ? "vuelvo a ella al terminar la canción." : "vuelvo a ella."));
@@ -482,8 +482,8 @@ namespace EvvaDor
                                 ultimo = ahora;
                                 for (var k = 0; k + 4 <= n; k += 4)
                                     if (Math.Abs(BitConverter.ToSingle(buf, k)) > UmbralAudible) { ultimoAudio = ahora; break; }
-                                var aunaje = silencio == 0 || (ahora - ultimoAudio).TotalSeconds < 3;
-                                if ((ahora - primero.Value).TotalSeconds >= SegundosParaVolver && aunaje)
+                                var conAudio = silencio == 0 || (ahora - ultimoAudio).TotalSeconds < 3;
+                                if ((ahora - primero.Value).TotalSeconds >= SegundosParaVolver && conAudio)
                                 {
                                     yaEstable = true;
                                     estable.TrySetResult(true);

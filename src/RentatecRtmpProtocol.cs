@@ -19,8 +19,8 @@ public class RentatecRtmpProtocol : StreamProtocol
         // The port 1936 is fixed here and Port(s) is not used, since host and port are hidden
         // (ShowHostPort is false).
         return key.Length > 0
-            ? $"rtmp://{RentatecHost}:1936/{slug}?user={Uri.EscapeDataString(key)}"
-            : $"rtmp://{RentatecHost}:1936/{slug}";
+            ? $"rtmp://{RentatecHost}:{DefaultPort}/{slug}?user={Uri.EscapeDataString(key)}"
+            : $"rtmp://{RentatecHost}:{DefaultPort}/{slug}";
     }
 
     public override string BuildMuxerArgs(Station s, string codec) => "-f flv";

@@ -16,7 +16,7 @@ public sealed partial class StationRuntime
             // RxSonando es lo que suena de la lista; el enlace propio (fuente 0) lo deja vacío.
             onSonando: titulo => { _st.RxSonando = Playlist?.Actual > 0 ? titulo : ""; _onSong(id, titulo); });
         // La grabación toma el PCM de la playlist: float 48 kHz estéreo.
-        AudioFormat = WaveFormat.CreateIeeeFloatWaveFormat(48_000, 2);
+        AudioFormat = WaveFormat.CreateIeeeFloatWaveFormat(ReceptorPlaylist.SampleRate, ReceptorPlaylist.Channels);
         lista.Pcm += (buf, n) => Audio?.Invoke(buf, n);
         Playlist = lista;
         _st.IsLive = true;

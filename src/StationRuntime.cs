@@ -277,10 +277,10 @@ public sealed partial class StationRuntime
         int ancho = fmt.BitsPerSample / 8;
         for (int i = 0; i + fmt.BlockAlign <= b.Length; i += fmt.BlockAlign)
         {
-            float a = Math.Abs(Muestra(b, i, ancho));
-            float d = fmt.Channels > 1 ? Math.Abs(Muestra(b, i + ancho, ancho)) : a;
-            if (a > l) l = a;
-            if (d > r) r = d;
+            float iz = Math.Abs(Muestra(b, i, ancho));
+            float de = fmt.Channels > 1 ? Math.Abs(Muestra(b, i + ancho, ancho)) : iz;
+            if (iz > l) l = iz;
+            if (de > r) r = de;
         }
         return (l, r);
     }
