@@ -225,15 +225,15 @@ public partial class MainWindow : Window
     private void AjustarMarquesina()
     {
         LblCurrentSong.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
-        double texto = LblCurrentSong.DesiredSize.Width, ancho = MarqueeCanvas.ActualWidth;
+        double anchoTexto = LblCurrentSong.DesiredSize.Width, ancho = MarqueeCanvas.ActualWidth;
         LblCurrentSong.BeginAnimation(Canvas.LeftProperty, null);
-        if (ancho <= 0 || texto <= ancho)
+        if (ancho <= 0 || anchoTexto <= ancho)
         {
             Canvas.SetLeft(LblCurrentSong, 0);
             return;
         }
         // Unos 40 píxeles por segundo.
-        var anim = new DoubleAnimation(ancho, -texto, TimeSpan.FromSeconds((ancho + texto) / 40))
+        var anim = new DoubleAnimation(ancho, -anchoTexto, TimeSpan.FromSeconds((ancho + anchoTexto) / 40))
         {
             RepeatBehavior = RepeatBehavior.Forever
         };

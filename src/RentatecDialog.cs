@@ -58,7 +58,7 @@ namespace EvvaDor
             var accent = Res("SelectionBrush", Color.FromRgb(36, 156, 211)); // azul RENTATEC
             // Warn and Error colour the title and the primary button alike, so severity shows in
             // both places.
-            var titleBrush = titleColor.HasValue ? (Brush)new SolidColorBrush(titleColor.Value) : accent;
+            var titleBrush = titleColor.HasValue ? new SolidColorBrush(titleColor.Value) : accent;
 
             var txtTitle = new TextBlock
             {
@@ -77,7 +77,7 @@ namespace EvvaDor
                 FontWeight = FontWeights.Bold, FontSize = 12, Cursor = Cursors.Hand,
                 BorderThickness = new Thickness(isPrimary ? 0 : 1),
                 BorderBrush = border,
-                Background = isPrimary ? titleColor.HasValue ? titleBrush : accent : inputBg,
+                Background = isPrimary ? titleBrush : inputBg,
                 Foreground = isPrimary ? Brushes.White : textMain,
                 Margin = new Thickness(isPrimary ? 8 : 0, 0, 0, 0)
             };

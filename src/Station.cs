@@ -49,7 +49,7 @@ namespace EvvaDor
                 filtros.Add("volume=" + GainDb.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) + "dB");
             switch ((AudioProcessing ?? "off").ToLowerInvariant())
             {
-                case "normalize":   // LUFS/EBU R128: parejo sin bombear
+                case "normalize":   // dynaudnorm: parejo sin bombear
                     filtros.Add("dynaudnorm=f=150:g=15:p=0.9:m=10"); break;
                 case "compress":    // radio/podcast: densa pero con límite real al 0 dB
                     filtros.Add("highpass=f=30,acompressor=threshold=-22dB:ratio=4:attack=5:release=120:makeup=4,alimiter=level_in=1:limit=0.95"); break;
@@ -277,10 +277,10 @@ namespace EvvaDor
                         nic.NetworkInterfaceType == System.Net.NetworkInformation.NetworkInterfaceType.Loopback)
                         continue;
 
-                    bool siZeroTier = (nic.Name + " " + nic.Description).IndexOf("ZeroTier", System.StringComparison.OrdinalIgnoreCase) >= 0;
+                    bool esZeroTier = (nic.Name + " " + nic.Description).IndexOf("ZeroTier", System.StringComparison.OrdinalIgnoreCase) >= 0;
                     // ZeroTier is checked first so that an adapter whose name or description
                     // contains both words is labelled only as ZeroTier.
-                    bool siVpn = !siZeroTier && (nic.Name + " " + nic.Description).IndexOf("VPN", System.StringComparison.OrdinalIgnoreCase) >= 0;
+                    bool esVpn = !esZeroTier && (nic.Name + " " + nic.Description).IndexOf("VPN", System.StringComparison.OrdinalIgnoreCase) >= 0;
 
                     foreach (var addr in nic.GetIPProperties().UnicastAddresses)
                     {
@@ -288,7 +288,7 @@ namespace EvvaDor
                         string ip = addr.Address.ToString();
                         if (ip.StartsWith("169.254")) continue; // sin red real todavía
 
-                        partes.Add(siZeroTier ? ip + " (ZeroTier)" : siVpn ? ip + " (VPN)" : ip);
+                        partes.Add(esZeroTier ? ip + " (ZeroTier)" : esVpn ? ip + " (VPN)" : ip);
                     }
                 }
             }
